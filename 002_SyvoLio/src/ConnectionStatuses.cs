@@ -1,0 +1,9 @@
+using SyvoLio.Models;
+
+namespace SyvoLio
+{
+    public enum ConnectionStatuses
+    {
+        Connected, Disconnected, Connecting
+    }
+}
