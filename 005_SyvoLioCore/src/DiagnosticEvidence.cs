@@ -20,7 +20,13 @@ public sealed record DiagnosticCheck(
     string Title,
     string State,
     string Detail,
-    DiagnosticAttempt[] Attempts);
+    DiagnosticAttempt[]? Attempts = null)
+{
+    /// <summary>
+    /// A check built without attempts holds an empty list.
+    /// </summary>
+    public DiagnosticAttempt[] Attempts { get; init; } = Attempts ?? [];
+}
 
 public sealed record TunnelEvidence(
     string LeaseId,

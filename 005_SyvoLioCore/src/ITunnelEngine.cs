@@ -13,10 +13,18 @@ namespace SyvoLio.Core;
 public sealed record TrafficStats(ulong Upload, ulong Download);
 
 /// <summary>
+/// The session's state; the desktop shows it as ToString().ToLowerInvariant().
+/// </summary>
+public enum ConnectionState
+{
+    Disconnected, Starting, Connecting, Connected, Unverified, Healthy, Degraded, Reconnecting, Stopping, Faulted
+}
+
+/// <summary>
 /// Fields after StartedAt are optional and default to null when not supplied.
 /// </summary>
 public sealed record SessionSnapshot(ConnectionState State, string Detail, TrafficStats Stats,
-    DateTimeOffset? StartedAt, TunnelHealthSnapshot Health = null, AppTraffic[] Apps = null,
+    DateTimeOffset? StartedAt = null, TunnelHealthSnapshot Health = null, AppTraffic[] Apps = null,
     DateTimeOffset? AppCountersAt = null, CaptureCounters Capture = null, int? WorkerPid = null,
     int? CorePid = null, CaptureHealthStatus[] CaptureHealth = null);
 

@@ -6,6 +6,11 @@
  */
 namespace SyvoLio.Core;
 
+/// <summary>
+/// One probe target; a record, so equal targets share one pending probe in ProbeScheduler.
+/// </summary>
+public sealed record ProbeEndpoint(string Target, string Address, int Port, string Method);
+
 public sealed record TargetProbe(long Time, string Target, string Method, ProbeResult Result, int? PhysicalInterfaceIndex = null);
 
 public static class ProbeTargets

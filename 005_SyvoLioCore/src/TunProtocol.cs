@@ -86,6 +86,12 @@ public sealed record TunRequest(
     TunStartRequest? Start = null,
     string? ProbeMethod = null);
 
+/// <summary>
+/// One outbound's capture health: Withdrawn while its tunnel checks fail, with the Unix
+/// milliseconds of the last withdrawal.
+/// </summary>
+public sealed record CaptureHealthStatus(string OutboundTag, bool Withdrawn, long? LastWithdrawnAt);
+
 public sealed record CaptureCounters(
     long Tcp,
     long Udp,

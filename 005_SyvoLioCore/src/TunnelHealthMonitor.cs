@@ -34,6 +34,36 @@ public sealed class TunnelHealthTracker
     }
 }
 
+public interface ITunnelHealthProbe
+{
+    Task<TunnelHealthCheck> CheckAsync(CancellationToken token);
+}
+
+/// <summary>
+/// Attaches a block diagnosis to snapshots while the tunnel is Degraded. The diagnosis is read
+/// once per degraded spell and reused until the state leaves Degraded; a failed read gives
+/// BlockDiagnosis.Unavailable.
+/// </summary>
+public sealed class TunnelBlockDiagnosisTracker(Func<Task<BlockDiagnosis>> diagnose)
+{
+    private BlockDiagnosis? _diagnosis;
+
+    public async Task<TunnelHealthSnapshot> EnrichAsync(ConnectionState state, TunnelHealthSnapshot snapshot)
+    {
+        if (state != ConnectionState.Degraded)
+        {
+            _diagnosis = null;
+            return snapshot;
+        }
+        if (_diagnosis is null)
+        {
+            try { _diagnosis = await diagnose() ?? BlockDiagnosis.Unavailable; }
+            catch (Exception) { _diagnosis = BlockDiagnosis.Unavailable; }
+        }
+        return snapshot with { BlockDiagnosis = _diagnosis };
+    }
+}
+
 public sealed class TunnelHealthMonitor
 {
     private readonly ITunnelHealthProbe _probe;

@@ -380,6 +380,31 @@ public sealed partial class TunnelSession : ITunnelSession, IAsyncDisposable
     }
 
     /// <summary>
+    /// Runs while the caller holds the gate. Launches a worker when none is connected, records
+    /// its pid and starts the status monitor once. An automatic call does not launch while a
+    /// failed restart blocks automatic reconnects, so only a user action asks for permission again.
+    /// </summary>
+    private async Task EnsureWorker(CancellationToken token, bool automatic)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (client != null)
+        {
+            return;
+        }
+        if (automatic && automaticReconnectBlocked)
+        {
+            throw new IOException(WorkerNotice ?? "Automatic reconnect is paused.");
+        }
+        client = await launch(token).ConfigureAwait(false);
+        launched = true;
+        lock (stateLock)
+        {
+            snapshot = snapshot with { WorkerPid = client.WorkerPid };
+        }
+        monitor ??= Monitor();
+    }
+
+    /// <summary>
     /// Runs while the caller holds the gate. WorkerNotice is set before InterruptCapture so the
     /// interruption publishes it. The client field is cleared before disposal, so callers that read
     /// it without the gate get null rather than a disposed worker. Once the lifetime token is
