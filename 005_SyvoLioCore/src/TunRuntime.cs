@@ -74,33 +74,33 @@ public static class TunRuntime
     }
 
     /// <summary>
-    /// Creates the state folder with the private ACL when it is missing, then refuses any state
-    /// folder that grants write access beyond SYSTEM and Administrators.
+    /// Creates the state folder with the private ACL when it is missing, then refuses a redirected
+    /// state folder or one that lets everyone, users or interactive sessions write.
     /// </summary>
     public static void RequirePrivateState()
     {
         RequireNetworkingMachine(true);
-        var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-        var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
         var directory = new DirectoryInfo(StatePath);
         if (!directory.Exists)
         {
             var security = new DirectorySecurity();
             security.SetAccessRuleProtection(true, false);
-            security.SetOwner(administrators);
-            foreach (var sid in new[] { system, administrators })
-                security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,
+            security.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
+            foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+                security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
             directory.Create(security);
+            directory.Refresh();
         }
         if (directory.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new IOException("The networking state folder is redirected.");
         const FileSystemRights write = FileSystemRights.Write | FileSystemRights.Delete | FileSystemRights.DeleteSubdirectoriesAndFiles
             | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
-        var rules = directory.GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier));
-        foreach (FileSystemAccessRule rule in rules)
+        var shared = new[] { WellKnownSidType.WorldSid, WellKnownSidType.AuthenticatedUserSid, WellKnownSidType.BuiltinUsersSid, WellKnownSidType.InteractiveSid }
+            .Select(sid => new SecurityIdentifier(sid, null)).ToArray();
+        foreach (FileSystemAccessRule rule in directory.GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier)))
         {
             if (rule.AccessControlType == AccessControlType.Allow && (rule.FileSystemRights & write) != 0
-                && !rule.IdentityReference.Equals(system) && !rule.IdentityReference.Equals(administrators))
+                && shared.Contains(rule.IdentityReference))
                 throw new UnauthorizedAccessException("The networking state folder is not private.");
         }
     }
