@@ -296,7 +296,7 @@ public static class DiagnosticReports
                     Notes =
                     [
                         "Optional evidence shortened to fit the 64 KB report limit.",
-                        .. environment.Notes.Take(15).Select(value => Cap(value, limit))
+                        .. report.Environment.Notes.Take(15).Select(value => Cap(value, limit))
                     ]
                 }
             };
