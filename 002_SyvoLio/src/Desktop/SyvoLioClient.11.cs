@@ -50,6 +50,9 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         if(wasConnected)CheckResult(ReadCaptureHealth(wasConnected,requestedAt.ToUnixTimeMilliseconds()));
         // Cancelled on app or network shutdown. Later it also gets a 30-second limit.
         using var life=CancellationTokenSource.CreateLinkedTokenSource(_life.Token,_networkLife.Token);
+        // The run carries this check's lifetime and lease maps; CheckNetwork, CheckApi and
+        // CheckNormalPath record through it, and ResultPaths builds the per-lease paths from it.
+        var run=_diagnosticRun=new DiagnosticRun{aed=this,life=life,leaseTags=leaseTags,leaseLabels=leaseLabels};
         // These defaults go into the report if collection fails or never runs. The environment has
         // only the OS version filled in.
         ClockEvidence?clock=null;DiagnosticEnvironment environment=new(Environment.OSVersion.VersionString,"Unavailable",[],[],[],[],"Unavailable","Unavailable",[]);BlockDiagnosis?block=null;CoreLogSummary?coreHistory=null;bool turnedOff=false;bool capture=false,prepared=false;string? createdLease=null;
@@ -61,10 +64,10 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 try{path=PhysicalAdapter.FindPath();CheckResult(new DiagnosticCheck("adapter","Network adapter",path==null?"fail":"pass",path==null?"No usable physical IPv4 adapter/default route.":WindowsDiagnosticEnvironment.Safe(path.Adapter.Name),[]));}catch{CheckResult(SkippedCheck("adapter","Network adapter","Adapter collector unavailable."));}
                 // Runs on the thread pool alongside the probes. Awaited in the try and again in
                 // finally, so whatever these tasks set is in place before the report is built.
-                environmentTask=Task.Run(async()=>{environment=await WindowsDiagnosticEnvironment.CollectAsync();});clockTask=Task.Run(async()=>clock=await ClockValidator.Validate(Api));
+                environmentTask=Task.Run(async()=>{environment=await WindowsDiagnosticEnvironment.CollectAsync();});clockTask=Task.Run(async()=>clock=await run.ClockAsync());
                 // All eight probes start together. The final flag is true only for the two
                 // "physical" TCP rows; the others use the normal route.
-                networkChecks=Task.WhenAll(CheckNetwork("normal-api-dns","Service DNS",ct=>DiagnosticDns(_api.BaseAddress!.Host,ct)),CheckNetwork("normal-public-dns","Public DNS",ct=>DiagnosticDns("example.com",ct)),CheckNetwork("normal-reference","Normal TCP","1.1.1.1",443,false),CheckNetwork("normal-reference-secondary","Normal TCP · second target","8.8.8.8",443,false),CheckNetwork("physical-reference","Direct internet","1.1.1.1",443,true),CheckNetwork("physical-secondary","Direct internet · second target","8.8.8.8",443,true),CheckApi("normal-api","SyvoLio service",new Uri(_api.BaseAddress??Server,"/api/health")),CheckApi("normal-independent","Independent HTTPS",new Uri(DiagnosticTargets.Reference,"/cdn-cgi/trace")));
+                networkChecks=Task.WhenAll(CheckNetwork("normal-api-dns","Service DNS",ct=>DiagnosticDns(_api.BaseAddress!.Host,ct)),CheckNetwork("normal-public-dns","Public DNS",ct=>DiagnosticDns("example.com",ct)),DiagnosticConnect("normal-reference","Normal TCP","1.1.1.1",443,false),DiagnosticConnect("normal-reference-secondary","Normal TCP · second target","8.8.8.8",443,false),DiagnosticConnect("physical-reference","Direct internet","1.1.1.1",443,true),DiagnosticConnect("physical-secondary","Direct internet · second target","8.8.8.8",443,true),CheckApi("normal-api","SyvoLio service",new Uri(_api.BaseAddress??Server,"/api/health")),CheckApi("normal-independent","Independent HTTPS",new Uri(DiagnosticTargets.Reference,"/cdn-cgi/trace")));
                 // Uses the adapter's first IPv4 unicast address and interface index. No reply is
                 // recorded only as a warning.
                 if(path!=null){var probe=await ProbeDisconnected(new ProbeEndpoint("router",path.Gateway.ToString(),0,"icmp"),path.Adapter.GetIPProperties().UnicastAddresses.First(a=>a.Address.AddressFamily==AddressFamily.InterNetwork).Address,path.Adapter.GetIPProperties().GetIPv4Properties().Index,life.Token);CheckResult(new DiagnosticCheck("physical-router","Router",probe.Result.Success?"pass":"warning",probe.Result.Success?"Gateway replied.":"Router ICMP unanswered; this alone is not a network failure.",[]));}
@@ -93,10 +96,10 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                     // disconnects and deletes this lease.
                     var request=await Api("diagnostics/connection",HttpMethod.Post,new JsonObject(),life.Token);createdLease=request["connection"]!["id"]!.ToString();capture=true;leaseLabels[createdLease]=WindowsDiagnosticEnvironment.Safe(ServerLabel(request["location"]!.AsObject(),null))+" · Temporary check";var configuration=request["configuration"]!;var temporaryOutbound="srv-"+request["location"]!["id"]!.ToString();leaseTags[temporaryOutbound]=createdLease;var temporaryNode=new TunnelOutbound(temporaryOutbound,configuration["host"]!.ToString(),configuration["port"]!.GetValue<int>(),configuration["method"]!.ToString(),configuration["password"]!.ToString());ConnectionsPolicy policy=new()
                     {Outbounds=new List<TunnelOutbound>{temporaryNode},Apps=new List<TunnelApp>{new("diagnostic","normal",new AppRoutingRules(new[]{"SyvoLio.Diagnostic.Unused.exe"}))}};
-                    var diagnosticRequest=new TunStartRequest(policy,null,null,_referenceIp);
+                    var diagnosticRequest=new TunStartRequest(policy,null,null,_referenceIp,null,DiagnosticOnly:true);
                     // Plain TCP to the node before any capture, so an unreachable node shows up
                     // apart from a routing fault.
-                    await CheckNetwork("node-port:"+createdLease,"Direct node",temporaryNode.Host,temporaryNode.Port,false);
+                    await DiagnosticConnect("node-port:"+createdLease,"Direct node",temporaryNode.Host,temporaryNode.Port,false);
                     _troubleshootStage="Preparing routing… Windows may ask for permission. First preparation can take up to two minutes.";Changed?.Invoke();
                     // May bring up a Windows permission prompt. Cancelling it ends in the
                     // permission-needed row.
@@ -213,10 +216,11 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 // The finish time is the start time plus stopwatch time, so a wall-clock change
                 // during the check does not move it.
                 var result=ActiveDiagnostics.Result(_diagnosticChecks,verdict,turnedOff,requestedAt.Add(diagnosticTimer.Elapsed).ToUnixTimeSeconds());
-                // One path per distinct lease id. The flags mean: not the temporary lease; not
-                // temporary while a temporary check ran; is the temporary lease.
+                // One path per distinct lease id, each judged on its own lease's checks plus the
+                // shared ones (ResultPaths in SyvoLioClient.7.cs).
+                run.connected=connected;run.clock=clock;run.turnedOff=turnedOff;
                 result=result with{Paths=leaseTags.Values
-                 .Distinct().Select(id=>new DiagnosticPath(id,DiagnosticLabels.ConnectionName(id,leaseLabels.TryGetValue(id,out var label)?label:DiagnosticLabels.Safe(id)),id!=createdLease,capture&&id!=createdLease,capture&&id==createdLease)).ToArray()};
+                 .Distinct().Select(new ResultPaths{result=result,run=run}.Path).ToArray()};
                 // Limits are applied once on the finished report. The rows shown afterwards are
                 // taken back from it.
                 _troubleshootReport=DiagnosticReports.Bound(new TroubleshootReport(2,Guid.NewGuid().ToString("N"),requestedAt.ToUnixTimeSeconds(),"0.0.18",connected,_diagnosticChecks,Array.Empty<TunnelEvidence>(),environment,block,coreHistory,verdict,clock,result));

@@ -86,10 +86,9 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             return;
         }
         Dictionary<string, long>? startupConfirmations = null;
-        // A factory, so each call builds a fresh request with fallback entries evaluated at that
-        // moment.
+        // A factory, so each call builds a fresh request with grants evaluated at that moment.
         var request = () => new TunStartRequest(
-            _serverId!, policy, fallback.Select(Fallback).ToArray());
+            policy, null, null, _referenceIp, Grants(leases, startupConfirmations));
         if (_session.HasSession)
         {
             _lastUpdatePath = await _session.UpdateAsync(request(), operationToken);
@@ -144,7 +143,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 startupConfirmations[id] = _captureTime() + 20;
             }
             request = () => new TunStartRequest(
-                _serverId!, policy, fallback.Select(Fallback).ToArray());
+                policy, null, null, _referenceIp, Grants(leases, startupConfirmations));
             Diagnostic?.Invoke("startup-leases-confirmed");
             if (reconnect)
                 await _session.ConnectReconnectAsync(request(), operationToken);
@@ -239,7 +238,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         DisableAll();
         _localProbes.Clear();
         PruneProbeSamples();
-        RetrySupportReports();
+        _ = FlushSupportReports();
         // If anything had been routed and the client is still signed in and alive, an immediate
         // sync pushes the now empty _serverApps to the server.
         if (hadApps && _token is not null && !_life.IsCancellationRequested)
@@ -512,7 +511,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     {
         // Sampled first so the returned states use current rates.
         SampleAppTraffic();
-        return Preferences.ConnectionApps.Select<ConnectionAppPreference, object>(ConnectionAppState).ToArray();
+        return Preferences.ConnectionApps.Select<ConnectionAppPreference, object>(FallbackConnectionApp).ToArray();
     }
     internal string ArtworkDirectory => _library.ArtworkDirectory;
     internal DateTimeOffset? NextLibraryRefresh => _librarySchedule.Next;
@@ -551,10 +550,10 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     internal event Action<string>? Diagnostic;
     public bool CanDisconnect => !_busy;
     /// <summary>
-    /// Connecting and Degraded count as connected.
+    /// Connecting, Healthy (what a running session reports) and Degraded count as connected.
     /// </summary>
     public bool Connected => _session.HasSession
-        && _session.Snapshot.State is ConnectionState.Connecting or ConnectionState.Connected or ConnectionState.Degraded;
+        && _session.Snapshot.State is ConnectionState.Connecting or ConnectionState.Connected or ConnectionState.Healthy or ConnectionState.Degraded;
     internal SessionSnapshot CaptureSnapshot => _session.Snapshot;
     public string TrayStatus
     {

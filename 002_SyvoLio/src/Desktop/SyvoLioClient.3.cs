@@ -1,7 +1,7 @@
 /*
  * Runs the desktop client's account, library and routing state against the control server. Every
- * server call goes through Api, which signs the request, enforces a 10 second limit, and turns a
- * 403 carrying an error message into an AccountBannedException. Sign-in and session restore set
+ * server call goes through Api (SyvoLioClient.9.cs), which sends the bearer token under a time
+ * limit and turns a 403 account_banned reply into an AccountBannedException. Sign-in and session restore set
  * the token, then RefreshCore loads the profile, bootstrap settings and catalog into the library
  * cache. A ban clears that state and cancels _networkLife, which every network wait links to.
  * Preferences are read and repaired in the constructor before any other call, and StartMonitoring
@@ -63,9 +63,9 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         /// Holds the last byte counters per app, the time they were taken and the derived upload
         /// and download rates.
         /// </summary>
-        private readonly Dictionary<string,(ulong Sent,ulong Received,long Time,double Upload,double Download)> _appTraffic=[];
+        private readonly Dictionary<string,(ulong Upload,ulong Download,long Time,double UploadRate,double DownloadRate)> _appTraffic=[];
         private readonly Dictionary<string,AppTrafficHistory> _trafficHistory=[];
-        private readonly Dictionary<string,(string Location,SilentTunnel?Tunnel)> _silentTunnels=[];
+        private readonly Dictionary<string,(string LeaseId,SilentTunnel Tunnel)> _silentTunnels=[];
         /// <summary>
         /// Replaced by the bootstrap value in RefreshCore and clamped there to 0 through 10.
         /// </summary>
@@ -97,7 +97,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         private string _referenceName="Cloudflare";
         private string _referenceIp="1.1.1.1";
         private TrafficStats _lastStats=new(0,0);
-        private readonly ConcurrentDictionary<string,(string Signature,GameDirectSample[]Samples)> _gameDirect=[];
+        private readonly ConcurrentDictionary<string,(string Key,GameDirectSample[]Samples)> _gameDirect=[];
         private readonly Dictionary<string,(Task Task,long Key)> _gameProbeTasks=[];
         /// <summary>
         /// Allows at most two game probes to run at once.
@@ -223,51 +223,6 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 if(_clockLoop is null)_clockLoop=ClockLoop();
                 if(_libraryLoop is null)_libraryLoop=LibraryLoop();
         }
-
-        /// <summary>
-        /// Sends one signed control request and returns the JSON object reply. Non-success statuses
-        /// become AccountBannedException or ApiException.
-        /// </summary>
-        private async Task<JsonObject> Api(string path,HttpMethod? method=null,object? body=null,CancellationToken token=default,bool clientTime=true)
-        {
-                // Caps each call at 10 seconds, whatever the caller's token is.
-                using var timeoutSource=new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                using var linked=CancellationTokenSource.CreateLinkedTokenSource(token,timeoutSource.Token);
-                using var request=new HttpRequestMessage(method??HttpMethod.Get,path);
-                // 24 random bytes encoded as unpadded URL-safe Base64 give a 32-character nonce.
-                var nonce=Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).TrimEnd('=').Replace('+','-').Replace('/','_');
-                // The signature covers the token, the clock timestamp, the nonce, the method, the
-                // path and the body. A null token is passed as is.
-                var signature=FetchSignature.Sign(_token,Clock.TimestampSeconds(),nonce,method??HttpMethod.Get,path,body);
-                request.Headers.TryAddWithoutValidation("X-SyvoLio-Fetch-Signature",signature);
-                // Callers can pass clientTime false to leave out the client time header, which
-                // uses its own random message id.
-                if(clientTime){
-                        var timeMessageId=Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).TrimEnd('=').Replace('+','-').Replace('/','_');
-                        request.Headers.TryAddWithoutValidation("X-SyvoLio-Client-Time",ApiClock.CurrentEntry(_token,timeMessageId));
-                }
-                if(body is not null)request.Content=new StringContent(JsonSerializer.Serialize(body),Encoding.UTF8,"application/json");
-                _apiLog.Append($"API_REQUEST_STARTED endpoint={path} signature_header_present={true}");
-                using var response=await _api.SendAsync(request,HttpCompletionOption.ResponseContentRead,linked.Token);
-                var responseText=await response.Content.ReadAsStringAsync(linked.Token);
-                _apiLog.Append($"API_RESPONSE_RECEIVED endpoint={path} status={(int)response.StatusCode}");
-                // The whole body is read first, then any reply over 2,000,000 characters is
-                // refused before parsing.
-                if(responseText.Length>2_000_000)throw new IOException("Control reply too large.");
-                var node=JsonNode.Parse(responseText);
-                if(!response.IsSuccessStatusCode){
-                        var error=node?["error"]?.ToString()?.Trim();
-                        // The server's sanctions explanation is exact. Offline saved sign-in therefore cannot strand a banned PC.
-                        if(response.StatusCode==System.Net.HttpStatusCode.Forbidden&&error is{Length:>0}reason)throw new AccountBannedException(reason);
-                        // For the client/error endpoint, a 401, 429 or 500 stores a matching
-                        // SupportReportQueue marker for the current token.
-                        if(path=="client/error"&&_token is not null&&(response.StatusCode==System.Net.HttpStatusCode.Unauthorized||response.StatusCode==System.Net.HttpStatusCode.TooManyRequests||response.StatusCode==System.Net.HttpStatusCode.InternalServerError))
-                                _supportRejectedToken[_token]=response.StatusCode==System.Net.HttpStatusCode.TooManyRequests?SupportReportQueue.RateLimited:(response.StatusCode==System.Net.HttpStatusCode.Unauthorized?SupportReportQueue.Unauthorized:SupportReportQueue.ServerError);
-                        throw new ApiException(response.StatusCode,error??$"The control server returned status {(int)response.StatusCode}.");
-                }
-                // A success reply that parses to an array or a scalar is treated as an error.
-                return node as JsonObject??throw new IOException("The control server returned a non-object response.");
-        }
         /// <summary>
         /// Restores a remembered sign-in. It does nothing while banned or already signed in.
         /// </summary>
@@ -345,6 +300,9 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                         // still reports a ban, the 403 throws again from Api.
                         _banReason=Preferences.AccountBanReason=null;_notice=_signInNotice=null;
                         var result=await Api("auth/login",HttpMethod.Post,new JsonObject{["email"]=email.Trim(),["password"]=password,["install_id"]=_deviceId()});
+                        // A ban cancelled _networkLife for good; the server has just accepted this
+                        // account, so network work gets a fresh lifetime.
+                        if(_networkLife.IsCancellationRequested)_networkLife=CancellationTokenSource.CreateLinkedTokenSource(_life.Token);
                         // Remember is only set on the field here, and the saved session is not
                         // written in this method.
                         _token=result["token"]!.GetValue<string>();_email=result["user"]!["email"]!.GetValue<string>();ReadDisplayName(result["user"]);_remember=remember;

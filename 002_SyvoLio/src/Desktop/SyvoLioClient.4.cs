@@ -267,7 +267,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                     // in network byte order) keeps the TCP probe on the physical interface. The
                     // measured time covers socket setup plus the connect, with a 2-second limit.
                     socket.Bind(new IPEndPoint(source, 0));
-                    socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.UnicastInterface, IPAddress.HostToNetworkOrder(i));
+                    socket.SetSocketOption(SocketOptionLevel.IP, UnicastInterface, IPAddress.HostToNetworkOrder(i));
                     await socket.ConnectAsync(new IPEndPoint(target, endpoint.Port), timeout.Token);
                     latency = watch.Elapsed.TotalMilliseconds;
                 }
@@ -434,6 +434,6 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         // sending cannot happen yet.
         _supportQueue.Add(owner, report);
         ReportStatus(report.Id, owner, QueuedStatus(report));
-        await RetrySupportReports();
+        await FlushSupportReports();
     }
 }

@@ -19,7 +19,12 @@ using System.Threading;
 using SyvoLio.Core;
 namespace SyvoLio.Desktop;
 internal sealed partial class SyvoLioClient:IAsyncDisposable{
- public static readonly Uri Server=new("https://server.example");
+ /// <summary>
+ /// The control server: an absolute http or https address in the SYVOLIO_SERVER environment
+ /// variable overrides the built-in one. Read once, so the API client, artwork, clock checks and
+ /// update origin all use the same address.
+ /// </summary>
+ public static readonly Uri Server=Uri.TryCreate(Environment.GetEnvironmentVariable("SYVOLIO_SERVER"),UriKind.Absolute,out var configured)&&configured.Scheme is "http" or "https"?configured:new("https://server.example");
  /// <summary>
  /// Install is offered only when the client is not banned, an update is known, no session is open,
  /// nothing is busy and no installer has been launched yet.
@@ -131,8 +136,8 @@ internal sealed partial class SyvoLioClient:IAsyncDisposable{
  internal async Task<bool> InstallUpdate()
  { if(!CanInstallUpdate)throw new InvalidOperationException(_session.HasSession||_busy
    ?"Disconnect first to update.":"No verified update is available.");var launched=false;
-  // The result stays false unless InstallUpdateCore completes through Guard and returns true.
-  await Guard(async()=>launched=await InstallUpdateCore());return launched;
+  // The result stays false unless InstallUpdateAsync completes through Guard and returns true.
+  await Guard(async()=>launched=await InstallUpdateAsync());return launched;
  }
  /// <summary>
  /// Returns true unless the app has a fallback entry and also an enabled connection preference.
@@ -167,7 +172,7 @@ internal sealed partial class SyvoLioClient:IAsyncDisposable{
 		   silentFailure=live is not null&&_silentTunnels.TryGetValue(a.GameId!,out var p)&&p.Item2.Alert,
    latency=GameLatencyState(live),
    leaseId=live?.LeaseId,serverId=live?.ServerId??fallback?.ServerId,
-	   uploadBytes=a.Enabled?counters.UploadBytes:0,downloadBytes=a.Enabled?counters.DownloadBytes:0,
+	   uploadBytes=a.Enabled?counters.Upload:0,downloadBytes=a.Enabled?counters.Download:0,
 	   uploadRate=live is null?0:counters.UploadRate,downloadRate=live is null?0:counters.DownloadRate,
 	   history=a.Enabled?_trafficHistory.GetValueOrDefault(a.GameId!)?.Snapshot(
 	    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())??[]:[],
@@ -178,7 +183,7 @@ internal sealed partial class SyvoLioClient:IAsyncDisposable{
 	 bool LeaseReady(QueuedSupportReport q)=>q.Owner==_email;
 	 const SocketOptionName UnicastInterface=(SocketOptionName)31;
 	 async Task DiagnosticConnect(string id,string title,string ip,int port,
-	  bool physical=false)=>await RunDiagnostic(id,title,async ct=>{
+	  bool physical=false)=>await CheckNetwork(id,title,async ct=>{
 	  using var socket=new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
 	  // In physical mode the socket binds to the adapter's first IPv4 address on an ephemeral
 	  // port; First throws if the adapter has none.

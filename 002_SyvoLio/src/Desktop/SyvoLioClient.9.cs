@@ -67,11 +67,11 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     }
 
     async Task<JsonObject> Api(string path, HttpMethod? method = null, object? body = null,
-        bool clientTime = false, CancellationToken token = default)
+        CancellationToken cancellation = default, bool clientTime = false)
     {
-        // A POST to sessions runs under _life rather than _networkLife and skips both ban checks,
+        // A POST to auth/login runs under _life rather than _networkLife and skips both ban checks,
         // so signing in is still possible after a ban.
-        var creatingSession = path == "sessions" && method == HttpMethod.Post;
+        var creatingSession = path == "auth/login" && method == HttpMethod.Post;
         if (!creatingSession) RequireNotBanned();
         HttpStatusCode? status = null;
         try
@@ -91,7 +91,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             if (body != null)
                 request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(
-                token, creatingSession ? _life.Token : _networkLife.Token);
+                cancellation, creatingSession ? _life.Token : _networkLife.Token);
             // The timeout is 110 seconds for PUT apps and 15 seconds for everything else. It is
             // linked with the caller's token and the lifetime token, so whichever fires first
             // cancels the request.
@@ -181,7 +181,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         {
             // The line records the status, which is null if no response arrived, and whether
             // cancellation came from the caller's token or _life.
-            var line = _apiLog.Write(path, ex, status, token.IsCancellationRequested || _life.IsCancellationRequested);
+            var line = _apiLog.Write(path, ex, status, cancellation.IsCancellationRequested || _life.IsCancellationRequested);
             Diagnostic?.Invoke(line);
             throw;
         }

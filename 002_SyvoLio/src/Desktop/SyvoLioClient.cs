@@ -17,7 +17,7 @@ using SyvoLio.Core;
 namespace SyvoLio.Desktop;
 internal sealed partial class SyvoLioClient:IAsyncDisposable
 {
-    readonly ClockMeasurement _clock=new();
+    readonly ClockMeasurement _clock;
     Task? _clockLoop;
     /// <summary>
     /// The app change that a clock block deferred, with its app id; CheckClockAgain replays it and
@@ -103,30 +103,10 @@ internal sealed partial class SyvoLioClient:IAsyncDisposable
     /// </summary>
     public async Task RunTroubleshoot()
     {
-        _troubleshootRunning=true;_troubleshootReport=null;_reportOwner=null;Changed?.Invoke();
-        try
-        {
-            TunnelHealth? health=await Guard(async()=>
-            {
-                await PrepareNetworking(default);
-                // With no leases the mode is null, so health measurement is skipped and the report
-                // gets a null health.
-                TunnelMode? mode=_leases.Count>0?AggregateMode():null;
-                // Probe samples are refreshed only when apps are live.
-                if(_liveApps.Count>0)await UpdateProbeSamples(false,default);
-                return mode is null?null:await SessionNetwork.Measure(Api,mode.Value,_networkLife.Token);
-            });
-            _troubleshootReport=SessionNetwork.Build(health,BuildRouteSnapshot(),_probes,_workerProbes,_maxApps>0,Preferences.ConnectionMode,Banned);
-        }
+        // RunDiagnosticAsync (SyvoLioClient.11.cs) sets and clears the running flag itself and
+        // takes _gate only for its temporary connection, so it does not run inside Guard.
+        try{await RunDiagnosticAsync();}
         catch(AccountBannedException){_troubleshootReport=null;}
-        catch(System.Exception error){_troubleshootReport=new TroubleshootReport(ApiFailure.Message(error),RouteDetail.Error,SessionNetwork.Path(_probes),RouteDetail.BackgroundTestIdle,SessionNetwork.Workers(_workerProbes),RouteDetail.BackgroundTestIdle);}
-        finally
-        {
-            // Worker probe state is cleared under _probesLock in every outcome, so the next run
-            // starts new background probes.
-            lock(_probesLock){_workerProbes=null;_workerProbeSession=null;_workerProbeMethod=null;}
-            _troubleshootRunning=false;Changed?.Invoke();
-        }
     }
     /// <summary>
     /// Snapshot for the UI: title is empty without evidence, and canRetry is true only while an
@@ -249,29 +229,17 @@ internal sealed partial class SyvoLioClient:IAsyncDisposable
     JsonObject CatalogGame(string id)=>_games.OfType<JsonObject>().FirstOrDefault(g=>g["id"]!.ToString()==id && (g["enabled"]?.GetValue<bool>()??true)) ??
         throw new ArgumentException("This app is no longer available. Refresh your library.");
     public Task Connect(string? gameId)=>AddApp(gameId ?? "");
-    public Task AddApp(string gameId)=>ChangeApp(gameId,()=>ApplyDesired(gameId));
+    public Task AddApp(string gameId)=>ChangeApp(gameId,()=>AddAndEnableAppAsync(gameId));
     public Task SetAppEnabled(string gameId,bool enabled)=>ChangeApp(gameId,()=>EnableCore(gameId,enabled),!enabled);
     /// <summary>
-    /// Removal runs locally first and asks for a reconnect only when the app is in _reconnectApps.
+    /// Removal runs locally; the server learns of it through the pending apps sync.
     /// </summary>
-    public Task RemoveApp(string gameId)=>ChangeApp(gameId,()=>ApplyDesired(reconnect:gameId is null || _reconnectApps.Contains(gameId)),true);
-    public Task ChooseLocation(string gameId,string? choice)=>ChangeApp(gameId,async()=>
-    {
-        var index=Preferences.ConnectionApps.FindIndex(a=>a.GameId==gameId);
-        if(index<0)throw new ArgumentException("Add this app from the library first.");
-        var before=Preferences.ConnectionApps[index];
-        // The choice is stored before it is applied; the catch restores the previous entry unless
-        // the account was banned meanwhile.
-        Preferences.ConnectionApps[index]=before with{ServerId=choice};
-        try
-        {
-            // Enabled apps are re-requested; a disabled app that is still live is retried;
-            // otherwise the catalog check only confirms the app exists before saving.
-            if(Preferences.ConnectionApps[index].Enabled)await ApplyDesired(gameId);
-            else if(_liveApps.ContainsKey(gameId))await ApplyDesired(retry:gameId);
-            else{CatalogGame(gameId);SavePreferences();}
-        }catch{if(!Banned)Preferences.ConnectionApps[index]=before;throw;}
-    });
+    public Task RemoveApp(string gameId)=>ChangeApp(gameId,()=>RemoveAppPreference(gameId),true);
+    /// <summary>
+    /// The choice lives in Preferences.Locations: "auto" (also for a null choice) or a location id
+    /// the game supports.
+    /// </summary>
+    public Task ChooseLocation(string gameId,string? choice)=>ChangeApp(gameId,()=>SelectLocation(gameId,choice??"auto"));
     void CancelLeasePoll()
     {
         // The poll source may already be disposed, so that exception is ignored.
