@@ -84,7 +84,7 @@ internal sealed class CaptureWatchdog : IDisposable
                 if (!File.Exists(path)) return 0;
                 long? stamp = CaptureHeartbeat.Read(path);
                 // Monotonic-clock ticks; anything from a different boot era is discarded.
-                if (stamp is not null && stamp <= Environment.TickCount64 && stamp >= last) last = stamp.Value;
+                last = Newest(last, stamp, Environment.TickCount64);
             }
             catch (IOException) { }
             // Example: the last valid stamp is 10000 and the clock reads 12100, so the age is
@@ -117,6 +117,13 @@ internal sealed class CaptureWatchdog : IDisposable
         File.Delete(path + ".cleanup");
         return 0;
     }
+
+    /// <summary>
+    /// A stamp replaces the last valid one only if it is not ahead of the clock and not older than
+    /// it; a missing or unparsable stamp keeps the last one.
+    /// </summary>
+    internal static long Newest(long last, long? stamp, long now) =>
+        stamp is not null && stamp <= now && stamp >= last ? stamp.Value : last;
 
     public void Dispose()
     {

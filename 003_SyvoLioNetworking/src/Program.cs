@@ -135,6 +135,7 @@ static partial class Program
     static async Task WatchParent(Process parent, CancellationTokenSource lifetime)
     {
         await WorkerParentIdentity.ExitWhenParentStops(parent, lifetime.Token);
+        lifetime.Cancel();
     }
 
     sealed partial class WorkerSession(int desktopPid = 0) : IDisposable
