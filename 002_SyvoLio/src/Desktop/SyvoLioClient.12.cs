@@ -36,17 +36,22 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     /// it has its own backoff. The reply must hold exactly the requested games, and ApplyWorker
     /// brings the session in line before _liveApps, _leases and _serverApps change (automatic uses
     /// the worker's reconnect path). Apps live again leave fallback with their errors. If the worker
-    /// step fails, the server already holds the new set, so a sync of the previous one is queued.
+    /// step fails or the reply is refused, the server already holds the new set, so a sync of the
+    /// previous one is queued.
     /// </summary>
     async Task ApplyDesired(string? retry = null, bool reconnect = false, bool automatic = false, CancellationToken? cancellation = null)
     {
         var apps = await DesiredRequest(retry, reconnect, cancellation);
         await RequireClock(cancellation ?? default);
         var reply = cancellation is { } token ? await PutApps(apps, token) : await RetryServerAction(t => PutApps(apps, t));
-        var (live, leases) = ReadApps(reply);
-        if (!live.Keys.Order().SequenceEqual(apps.Select(a => a!["game_id"]!.ToString()).Order()))
-            throw new IOException("The server returned a different desired app set.");
-        try { await ApplyWorker(live, leases, _fallbackApps.Values.Where(a => !live.ContainsKey(a.GameId)), cancellation, automatic); }
+        Dictionary<string, LiveConnectionApp> live; Dictionary<string, LiveConnectionLease> leases;
+        try
+        {
+            (live, leases) = ReadApps(reply);
+            if (!live.Keys.Order().SequenceEqual(apps.Select(a => a!["game_id"]!.ToString()).Order()))
+                throw new IOException("The server returned a different desired app set.");
+            await ApplyWorker(live, leases, _fallbackApps.Values.Where(a => !live.ContainsKey(a.GameId)), cancellation, automatic);
+        }
         catch { _pendingAppsSync = true; _nextAppsSync = default; EnsureLeaseLoop(); throw; }
         _liveApps = live; _leases = leases; _serverApps = apps;
         _pendingAppsSync = false; _syncFailures = 0;

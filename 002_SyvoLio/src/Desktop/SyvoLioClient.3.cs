@@ -149,7 +149,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 // anything else can start.
                 _banReason=Preferences.AccountBanReason;
                 if(Banned)_networkLife.Cancel();
-                Preferences.UpdateNoticesShown??=[];Preferences.Locations??=[];
+                Preferences.UpdateNoticesShown??=[];Preferences.Locations??=[];Preferences.RouteRegions??=["Europe"];Preferences.RouteAccuracy??="high";Preferences.RouteProtocol??="auto";
                 // Keeps at most 128 distinct hidden probe targets that pass ValidProbeTarget.
                 Preferences.HiddenProbeTargets=[.. (Preferences.HiddenProbeTargets??[]).Where(ValidProbeTarget).Distinct().Take(128)];
                 // Every tunnel starts disabled: a restart never restores a live real-IP window.

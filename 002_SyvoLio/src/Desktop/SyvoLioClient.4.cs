@@ -43,6 +43,11 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         // sign-out happens even if that call fails. Server errors are ignored, but a ban is
         // rethrown so Guard's ban handling still runs.
         _remembered.Delete(); await DisconnectCore();
+        // The emptied app set reaches the server while the token is still valid, so its leases end
+        // now, and the lease loop stops with the sign-in.
+        if (_token != null) try { await SyncRemovedApps(_life.Token, DateTimeOffset.UtcNow); }
+            catch (AccountBannedException) { throw; } catch { }
+        _leaseLife?.Cancel();
         if (_token != null) try { await Api("session", HttpMethod.Delete, null); }
             catch (AccountBannedException) { throw; } catch { }
         ClearSignIn(); _signInNotice = null;
