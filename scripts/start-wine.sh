@@ -38,6 +38,11 @@ export WINEPREFIX="${SYVOLIO_PREFIX:-$WORK/prefix}"
 export WINEARCH=win64
 # A crash must end the program instead of waiting in the debugger. Never disable mscoree here.
 export WINEDLLOVERRIDES="winedbg.exe=d"
+# Under this Wine, .NET's W^X code mapping breaks when the runtime frees dynamic methods (e.g.
+# System.Text.Json's accessors): "Internal CLR error" in DynamicResolver+DestroyScout.Finalize,
+# within a minute of connecting. A plain win-x64 program that makes and drops DynamicMethods
+# crashes the same way here and runs with this setting (a runtime setting, not a SyvoLio check).
+export DOTNET_EnableWriteXorExecute=0
 export WINEDEBUG="${WINEDEBUG:--all}"
 NS="${SYVOLIO_NS:-syvolio}"
 XDISPLAY="${SYVOLIO_DISPLAY:-:99}"
@@ -345,18 +350,18 @@ print_help_after_start() {
   note "interface address: logged by the WebView2 stand-in into $RUN/desktop.log; \`$0 url\` prints it"
   note "open it on the Xvfb display:  $0 browse        then  $0 shot /tmp/shot.png"
   note "or headless, by hand:"
-  note "  ip netns exec $NS chromium --headless=new $(chromium_flags chromium-headless) --remote-debugging-port=9222 --screenshot=/tmp/page.png URL"
+  note "  ip netns exec $NS chromium --headless=new $(chromium_flags '$(mktemp -d)') --remote-debugging-port=9222 --screenshot=/tmp/page.png URL"
   note "run anything in there:        $0 exec wine 'C:\\path\\to\\program.exe'"
   note "end it all:                   $0 stop"
 }
 
-chromium_flags() {   # chromium_flags PROFILE-NAME
+chromium_flags() {   # chromium_flags PROFILE-DIR (a fresh one each start)
   # No sandbox (root), and none of Chromium's own traffic (updates, sync, field trials...).
   echo "--no-sandbox --disable-gpu --disable-quic --no-first-run --no-default-browser-check" \
        "--disable-background-networking --disable-component-update --disable-sync --disable-default-apps" \
        "--disable-breakpad --disable-domain-reliability --metrics-recording-only --password-store=basic" \
        "--disable-features=MediaRouter,OptimizationHints,Translate,AutofillServerCommunication" \
-       "--user-data-dir=$RUN/$1"
+       "--user-data-dir=$1"
 }
 
 # ---------------------------------------------------------------------------------------------
@@ -435,8 +440,10 @@ cmd_browse() {
   require_root
   local url="${1:-}"
   [ -n "$url" ] || url="$(interface_url)" || { echo "no interface address in $RUN/desktop.log yet; pass one: $0 browse URL" >&2; exit 1; }
+  # A fresh profile for each browser started here (the one a running browser uses is left alone).
+  alive chromium || rm -rf "${RUN:?}/chromium-profile"
   # shellcheck disable=SC2046
-  DISPLAY="$XDISPLAY" start_bg chromium / chromium $(chromium_flags chromium-profile) --window-size=1280,800 \
+  DISPLAY="$XDISPLAY" start_bg chromium / chromium $(chromium_flags "$RUN/chromium-profile") --window-size=1280,800 \
     --remote-debugging-port=9222 "$url"
   note "Chromium shows $url on $XDISPLAY (DevTools on 127.0.0.1:9222 inside $NS); \`$0 shot\` to see it"
 }

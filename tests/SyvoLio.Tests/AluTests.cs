@@ -21,7 +21,8 @@ public class AluTests
         }
         File.WriteAllText(Path.Combine(install, "syvolio.dll"), "old");
         var alu = AppContext.BaseDirectory.Replace(Path.Combine("tests", "SyvoLio.Tests"), "001_ALU") + "ALU.dll";
-        var start = new ProcessStartInfo("dotnet", [alu]) { WorkingDirectory = install, RedirectStandardError = true, RedirectStandardOutput = true };
+        // In a process namespace of its own, ALU sees (and stops) no syvolio process of this machine.
+        var start = new ProcessStartInfo("unshare", ["-pf", "--mount-proc", "dotnet", alu]) { WorkingDirectory = install, RedirectStandardError = true, RedirectStandardOutput = true };
         start.Environment["TMPDIR"] = temp;
         using var process = Process.Start(start)!;
         Assert.True(process.WaitForExit(30_000));

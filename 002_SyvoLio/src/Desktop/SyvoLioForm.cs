@@ -5,8 +5,8 @@
  * is drawn by the page: WM_NCHITTEST answers through WindowFrameGeometry in the resize band the
  * form keeps around the page, and the page's title bar asks to be dragged. Closing hides the window
  * in the tray, whose menu opens it again or exits; exit and a started update installer leave
- * through the client's DisposeAsync. The three VM test modes (Program.2.cs) only store their
- * arguments here.
+ * through the client's DisposeAsync. The three VM test modes (Program.2.cs) run from
+ * SyvoLioForm.2.cs instead of the normal start.
  */
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -17,7 +17,7 @@ using SyvoLio.Core;
 
 namespace SyvoLio.Desktop;
 
-internal sealed class SyvoLioForm : Form, IPageWindow
+internal sealed partial class SyvoLioForm : Form, IPageWindow
 {
     const int WmNcHitTest = 0x84, WmNcLButtonDown = 0xA1, HtClient = 1, HtCaption = 2;
 
