@@ -81,8 +81,9 @@ static partial class Program
             while (await TunWorkerClient.ReadFrame<TunRequest>(pipe, token) is { } request)
             {
                 session.Heartbeat();
-                // Status polls arrive every second, so only other commands are logged.
-                if (request.Command != "status") Log("request " + request.Command);
+                // Status and probe polls arrive several times a second, so only other commands are
+                // logged; failures of any command still are.
+                if (request.Command is not ("status" or "direct-probes")) Log("request " + request.Command);
                 TunReply reply;
                 try { reply = await Answer(request, session, coreLog, desktop, token); }
                 catch (Exception failure) when (!token.IsCancellationRequested)
