@@ -38,10 +38,7 @@ static partial class Program
                 }
                 Stage("library");
                 var physical = PhysicalAdapter.FindPath() ?? throw new IOException("No network connection found. Using your normal connection.");
-                var properties = physical.Adapter.GetIPProperties();
-                _physicalIndex = properties.GetIPv4Properties().Index;
-                _physicalAddress = properties.UnicastAddresses.Select(a => a.Address).First(a => a.AddressFamily == AddressFamily.InterNetwork);
-                _gateway = physical.Gateway.Equals(IPAddress.Any) ? null : physical.Gateway.ToString();
+                RecordPhysical(physical);
                 _endpoints = request.Policy.Outbounds.Select(o => new SocksEndpoint(o.Tag, ReservePort(), Secret(), Secret())).ToArray();
                 _controllerPort = ReservePort();
                 _secret = Secret();
@@ -82,6 +79,19 @@ static partial class Program
                 Log("core-ready pid=" + _core.Id + " outbounds=" + _endpoints.Length);
             }
             catch (Exception failure) { Stage("failed " + failure.GetType().Name); Stop(); throw; }
+        }
+
+        /// <summary>
+        /// Records the physical adapter's IPv4 index and first IPv4 address, and its gateway; an
+        /// unspecified gateway is stored as null, so ProbeTargets.Resolve leaves the router target
+        /// without an address.
+        /// </summary>
+        void RecordPhysical(PhysicalPath physical)
+        {
+            var properties = physical.Adapter.GetIPProperties();
+            _physicalIndex = properties.GetIPv4Properties().Index;
+            _physicalAddress = properties.UnicastAddresses.Select(a => a.Address).First(a => a.AddressFamily == AddressFamily.InterNetwork);
+            _gateway = physical.Gateway.Equals(IPAddress.Any) ? null : physical.Gateway.ToString();
         }
     }
 }

@@ -596,11 +596,7 @@ static partial class Program
             if (!_started || _request is null || _physicalAddress is null || _probeLife is null) return [];
             var physical = PhysicalAdapter.FindPath();
             if (physical is null) return [];
-            _physicalIndex = physical.Adapter.GetIPProperties().GetIPv4Properties().Index;
-            _physicalAddress = physical.Adapter.GetIPProperties().UnicastAddresses.Select(a => a.Address).First(a => a.AddressFamily == AddressFamily.InterNetwork);
-            // An unspecified gateway is stored as null, so ProbeTargets.Resolve can leave the
-            // gateway target without an address.
-            _gateway = physical.Gateway.Equals(IPAddress.Any) ? null : physical.Gateway.ToString();
+            RecordPhysical(physical);
             var endpoints = ProbeTargets.Resolve(_request, _gateway, method);
             // Probing goes through _probes, which receives the current tick and _probeLife's
             // token; Stop clears the scheduler.

@@ -173,7 +173,7 @@ internal sealed class PageCommands(SyvoLioClient client, IPageWindow window, Rou
         var method = Text(m, "method");
         var minutes = m["minutes"]!.GetValue<int>();
         var hidden = m["hidden"]!.AsArray().Select(t => t!.GetValue<string>()).Distinct().ToList();
-        if (method is not ("icmp" or "tcp" or "https") || minutes is not (1 or 3 or 5 or 15)
+        if (!SyvoLioClient.MonitorMethods.Contains(method) || !SyvoLioClient.MonitorMinutes.Contains(minutes)
             || hidden.Count > 128 || !hidden.All(SyvoLioClient.ValidProbeTarget))
             throw new ArgumentException("Choose a supported monitor setting.");
         var preferences = _client.Preferences;

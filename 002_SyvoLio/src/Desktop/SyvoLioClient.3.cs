@@ -91,6 +91,12 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         private readonly ProbeScheduler _localProbes=new();
         private readonly Dictionary<string,long>_workerProbeSeen=[];
         /// <summary>
+        /// The latency monitor's probe methods and time spans; a saved value outside them falls
+        /// back to its default, and the page cannot set one.
+        /// </summary>
+        internal static readonly string[] MonitorMethods=["icmp","tcp","https"];
+        internal static readonly int[] MonitorMinutes=[1,3,5,15];
+        /// <summary>
         /// Default reference target used for latency checks until bootstrap supplies a validated
         /// name and public IPv4 address.
         /// </summary>
@@ -156,8 +162,8 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 Preferences.ConnectionApps=[.. (Preferences.ConnectionApps??[]).Where(a=>a is not null&&!string.IsNullOrWhiteSpace(a.GameId)&&a.GameId.Length<=64).DistinctBy(a=>a.GameId).Take(10).Select(a=>a with{Enabled=false})];
                 // Unknown probe methods fall back to icmp, and durations other than 1, 3, 5 or 15
                 // fall back to 3.
-                if(!(new[]{"icmp","tcp","https"}).Contains(Preferences.Method))Preferences.Method="icmp";
-                if(!(new[]{1,3,5,15}).Contains(Preferences.Minutes))Preferences.Minutes=3;
+                if(!MonitorMethods.Contains(Preferences.Method))Preferences.Method="icmp";
+                if(!MonitorMinutes.Contains(Preferences.Minutes))Preferences.Minutes=3;
                 // The profile is forced to one value and saved right away, so the file on disk
                 // matches what is used.
                 if(Preferences.Profile!="shadowsocks-2022"){Preferences.Profile="shadowsocks-2022";SavePreferences();}

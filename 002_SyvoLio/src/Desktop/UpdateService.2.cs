@@ -217,7 +217,6 @@ internal sealed partial class UpdateService
 				while (segment.Samples.Count > 1 && now - segment.Samples.Peek().Seconds > 3) segment.Samples.Dequeue();
 				var (first, firstBytes) = segment.Samples.Peek();
 				segment.Rate = now > first ? (done - firstBytes) / (now - first) : 0;
-				segment.SampleBytes = done;
 			}
 			Segment[] active = [.. segments.Where(s => s.Attempt is not null && Interlocked.Read(ref s.Completed) < s.Length)];
 			foreach (Segment segment in active)
