@@ -50,6 +50,8 @@ public sealed class TunWorkerClient : ITunWorkerClient
             {
                 UseShellExecute = true,
                 Verb = "runas",
+                // The worker is a console program; it runs without a window on the user's desktop.
+                WindowStyle = ProcessWindowStyle.Hidden,
                 Arguments = "--pipe " + name + " --desktop " + Environment.ProcessId
             }) ?? throw new IOException("Windows could not start the networking worker.");
         }

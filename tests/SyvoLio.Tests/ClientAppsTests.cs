@@ -3,6 +3,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text.Json.Nodes;
+using SyvoLio.Core;
 
 namespace SyvoLio.Tests;
 
@@ -158,6 +159,25 @@ public class ClientAppsTests(ControlServerFixture server, SkewedControlServerFix
         state = await rig.Until(s => (bool)Card(s, "aurora-racers")["active"]!, 20);
         Assert.Null(Card(state, "aurora-racers")["reason"]);
         Assert.Equal(connects + 1, rig.Session.Count("connect"));
+    }
+
+    [Fact]
+    public async Task CaptureTheWorkerInterruptsFallsBackAndReconnects()
+    {
+        // The real networking session, through the worker's request loop with a stand-in worker session.
+        var worker = new WorkerChannelTests.Session();
+        await using var rig = new ClientRig(server, session: new TunnelSession(
+            token => WorkerChannelTests.Launch(worker, _ => { }, token), () => { }, TimeSpan.FromMilliseconds(50)));
+        await rig.SignIn();
+        await rig.Do(c => c.AddApp("aurora-racers"));
+        var first = Assert.Single(await server.Leases(rig.Device));
+
+        worker.StopCapture();
+        await ClientRig.Eventually(() => Task.FromResult(worker.Calls.Count(c => c == "start") == 2), 20);
+        // The stand-in worker reports no per-app capture, so the card shows the session's state.
+        await rig.Until(s => (bool)s["connection"]!["connected"]! && (string?)Card(s, "aurora-racers")["state"] == "healthy");
+        Assert.Equal(["prepare", "start", "disconnect", "prepare", "start"], worker.Calls.Where(c => c != "update"));
+        Assert.Contains(await server.Leases(rig.Device), l => (string?)l["state"] == "active" && (string?)l["id"] != (string?)first["id"]);
     }
 
     [Fact]

@@ -49,6 +49,33 @@ public class ClientTroubleshootTests(ReportLimitedControlServerFixture server) :
     }
 
     /// <summary>
+    /// Windows only: the troubleshooter reads the driver registration from the registry before it
+    /// checks a live session. The references and the nodes it dials must be this machine's own
+    /// addresses, as in the closed namespace of scripts/start-wine.sh, where the control-server
+    /// stand-in answers on them; a reference that answers gets the check past its internet gate.
+    /// </summary>
+    [ClientFact(Windows = true, Local = ["1.1.1.1", "8.8.8.8", "45.134.10.11", "45.134.10.12"])]
+    public async Task ACheckStartedWhileConnectedChecksEachLeasesNodeAndSettlesItsTunnelRow()
+    {
+        await using var rig = new ClientRig(server);
+        await rig.SignIn();
+        await rig.Do(c => c.ChooseLocation("iron-harbor", "ams"));
+        await rig.Do(c => c.AddApp("aurora-racers"));
+        await rig.Do(c => c.AddApp("iron-harbor"));
+        var leases = (await server.Leases(rig.Device)).Where(l => (string?)l["state"] == "active").Select(l => (string)l["id"]!).ToArray();
+        Assert.Equal(2, leases.Length);
+
+        await rig.Do(c => c.RunTroubleshoot());
+        var checks = Checks((await rig.State())["troubleshoot"]!);
+        Assert.All(leases, id =>
+        {
+            Assert.Contains((string?)checks["node-port:" + id]["State"], new[] { "pass", "fail" });
+            Assert.Equal("pass", (string?)checks["tunnel-" + id]["State"]);
+        });
+        Assert.DoesNotContain(checks.Values, c => (string?)c["Detail"] == "Check cancelled or unavailable within its deadline.");
+    }
+
+    /// <summary>
     /// Windows only: SupportReportQueue keeps reports through DPAPI. The stand-in takes one report
     /// per token every three seconds, and the test uses that one up just before the client sends.
     /// </summary>

@@ -93,7 +93,8 @@ public sealed class ReportLimitedControlServerFixture : ControlServerFixture
 /// <summary>
 /// A fact that runs only where its path can. LoopbackOnly: only loopback is up, so nothing leaves
 /// the machine (the troubleshooter dials fixed public addresses; run under `unshare -n`). Windows:
-/// the path stores data through DPAPI (ProtectedData, absent from the runtime off Windows).
+/// the path stores data through DPAPI (ProtectedData, absent from the runtime off Windows) or reads
+/// the registry. Local: the fixed addresses the path dials are this machine's own.
 /// </summary>
 public sealed class ClientFactAttribute : FactAttribute
 {
@@ -107,7 +108,18 @@ public sealed class ClientFactAttribute : FactAttribute
                 Skip ??= "A network interface besides loopback is up; run under `unshare -n`.";
         }
     }
-    public bool Windows { get; set { field = value; if (value && !OperatingSystem.IsWindows()) Skip ??= "DPAPI (ProtectedData) storage: Windows only."; } }
+    public bool Windows { get; set { field = value; if (value && !OperatingSystem.IsWindows()) Skip ??= "DPAPI (ProtectedData) storage or the registry: Windows only."; } }
+    /// <summary>Each of these addresses is one of this machine's own, so nothing sent to it leaves the machine.</summary>
+    public string[]? Local
+    {
+        get;
+        set
+        {
+            field = value;
+            var own = NetworkInterface.GetAllNetworkInterfaces().SelectMany(a => a.GetIPProperties().UnicastAddresses).Select(u => u.Address.ToString()).ToHashSet();
+            if (value?.All(own.Contains) == false) Skip ??= "Needs these addresses on this machine: " + string.Join(", ", value) + ".";
+        }
+    }
 }
 
 /// <summary>
@@ -175,7 +187,10 @@ public sealed class StandInHandler(Uri server) : DelegatingHandler(new SocketsHt
     }
 }
 
-/// <summary>A networking session that records its calls and captures every app of the last policy it got.</summary>
+/// <summary>
+/// A networking session that records its calls, captures every app of the last policy it got and
+/// passes the tunnel check of each of its outbounds.
+/// </summary>
 internal sealed class FakeSession : ITunnelSession
 {
     public readonly ConcurrentQueue<(string Call, TunStartRequest? Request)> Calls = new();
@@ -197,6 +212,9 @@ internal sealed class FakeSession : ITunnelSession
     public Task<string> UpdateAsync(TunStartRequest request, CancellationToken token = default) { Calls.Enqueue(("update", request)); _active = request; return Task.FromResult("rules"); }
     public Task DisconnectAsync() { Calls.Enqueue(("disconnect", null)); _active = null; return Task.CompletedTask; }
     public Task FaultAsync(string detail) => Task.CompletedTask;
+    /// <summary>The worker's active check: a passing tunnel-tcp row for each outbound of the live policy.</summary>
+    public Task<DiagnosticJob> DiagnosticAsync(string operation, CancellationToken token) => Task.FromResult(new DiagnosticJob("job-1", "done",
+        [.. (_active?.Policy.Outbounds ?? []).Select(o => new ActiveLeaseCheck(o.Tag, 1, [new("tunnel-tcp", "Tunnel TCP", "pass", "Test tunnel.")]))]));
     public Task<TargetProbe[]> DirectProbesAsync(string method, CancellationToken token) => Task.FromResult<TargetProbe[]>([]);
     public void UpdateServerStats(ulong upload, ulong download) { }
     public ValueTask DisposeAsync() => default;
@@ -210,7 +228,8 @@ internal sealed class FakeSession : ITunnelSession
 /// client aims at the stand-in, preferences live in a temporary folder, routing preflight does
 /// nothing, the device id is unique per rig, location latency (fra 20 ms, ams 30 ms, others none)
 /// and direct probes are answered here, the lease loop polls every 100 ms, a busy server is retried
-/// for 10 s, and the capture clock can be moved (CaptureShiftSeconds).
+/// for 10 s, the capture clock can be moved (CaptureShiftSeconds), and the networking session is
+/// the recording FakeSession unless one is handed in.
 /// </summary>
 internal sealed class ClientRig : IAsyncDisposable
 {
@@ -225,14 +244,14 @@ internal sealed class ClientRig : IAsyncDisposable
     public SyvoLioClient Client { get; }
 
     /// <summary>A new temporary folder, or a given one that stays unless ownsFolder.</summary>
-    public ClientRig(ControlServerFixture server, string? folder = null, bool ownsFolder = false, UpdateService? updates = null, Action<string>? launchUpdate = null)
+    public ClientRig(ControlServerFixture server, string? folder = null, bool ownsFolder = false, UpdateService? updates = null, Action<string>? launchUpdate = null, ITunnelSession? session = null)
     {
         _ownsFolder = folder is null || ownsFolder;
         Folder = folder ?? Directory.CreateTempSubdirectory("syvolio-client-").FullName;
         Handler = new StandInHandler(server.Url);
         var latency = new LocationLatency((location, _) => Task.FromResult<double?>(location.Id switch { "fra" => 20, "ams" => 30, _ => null }));
         Client = new SyvoLioClient(new HttpClient(Handler) { BaseAddress = server.Url, Timeout = TimeSpan.FromSeconds(30) }, Folder, () => { },
-            updates, launchUpdate ?? (_ => throw new InvalidOperationException("No installer may start in a test.")), Session, latency, () => Device,
+            updates, launchUpdate ?? (_ => throw new InvalidOperationException("No installer may start in a test.")), session ?? Session, latency, () => Device,
             leaseInterval: TimeSpan.FromMilliseconds(100), actionRetryWindow: TimeSpan.FromSeconds(10),
             directProbe: (endpoint, _) => Task.FromResult(new TargetProbe(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), endpoint.Target, endpoint.Method, new(false, null, "Test probe."))),
             captureTime: () => DateTimeOffset.UtcNow.ToUnixTimeSeconds() + Interlocked.Read(ref CaptureShiftSeconds));

@@ -12,12 +12,14 @@ namespace SyvoLio.Tests;
 /// </summary>
 public class WorkerChannelTests
 {
-    sealed class Session : Worker.IWorkerSession
+    internal sealed class Session : Worker.IWorkerSession
     {
         public readonly ConcurrentQueue<string> Calls = new();
         public int Heartbeats, StatusCalls;
         public Exception? StartFailure;
         volatile string _state = "disconnected";
+        /// <summary>Capture stops as when the routing core ends: status answers "faulted".</summary>
+        public void StopCapture() => _state = "faulted";
 
         public void Heartbeat() => Interlocked.Increment(ref Heartbeats);
         public Task Prepare(TunStartRequest request, CancellationToken token) { Calls.Enqueue("prepare"); _state = "prepared"; return Task.CompletedTask; }
@@ -53,7 +55,7 @@ public class WorkerChannelTests
     /// <summary>
     /// Hosts the desktop's pipe and connects the worker's loop to it, as the launched worker would.
     /// </summary>
-    static Task<ITunWorkerClient> Launch(Session session, Action<Task> served, CancellationToken token) =>
+    internal static Task<ITunWorkerClient> Launch(Session session, Action<Task> served, CancellationToken token) =>
         TunWorkerClient.HostAsync(name =>
         {
             served(Task.Run(async () =>

@@ -129,11 +129,19 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                     // Everything from here on must finish within 30 seconds or be cancelled.
                     life.CancelAfter(TimeSpan.FromSeconds(30));
                     _troubleshootStage="Checking tunnel and app routing…";Changed?.Invoke();
-                    // Adds one running tunnel row per existing lease id. Rows still running at the
-                    // end become skipped.
-                    if(wasConnected)await Task.WhenAll(_liveApps.Values.DistinctBy(a=>a.LeaseId).Select(async app=>
-                        CheckResult(new DiagnosticCheck("tunnel-"+app.LeaseId,DiagnosticLabels.ServerName(_locationProvider==null?"Current location":DiagnosticLabels.Safe(_locationProvider(null))),"running","Temporarily refreshing tunnel and app routing…",[]))));
+                    // Adds one running tunnel row per existing lease id and checks that lease's node
+                    // directly. Rows still running at the end become skipped.
+                    var liveLeases=wasConnected?_liveApps.Values.DistinctBy(a=>a.LeaseId).ToArray():[];
+                    await Task.WhenAll(liveLeases.Select(async app=>{
+                        CheckResult(new DiagnosticCheck("tunnel-"+app.LeaseId,DiagnosticLabels.ServerName(_locationProvider==null?"Current location":DiagnosticLabels.Safe(_locationProvider(null))),"running","Temporarily refreshing tunnel and app routing…",[]));
+                        await run.DirectNodeAsync(app);}));
                     await CheckNormalPath("normal-helper",false);
+                    // Each lease's tunnel row is settled from that lease's own worker rows
+                    // (tunnel-tcp:<lease> and so on): any fail fails it, all passing passes it.
+                    foreach(var app in liveLeases)
+                    {var own=_diagnosticChecks.Where(c=>c.Id.StartsWith("tunnel-")&&c.Id.EndsWith(":"+app.LeaseId)).ToArray();
+                     var state=own.Any(c=>c.State=="fail")?"fail":own.Length>0&&own.All(c=>c.State=="pass")?"pass":"skipped";
+                     CheckResult(_diagnosticChecks.First(c=>c.Id=="tunnel-"+app.LeaseId) with{State=state,Detail=state switch{"pass"=>"Tunnel and app routing refreshed.","fail"=>"Tunnel or app routing check failed for this lease.",_=>"The worker returned no tunnel result for this lease."}});}
                     block=await _session.DiagnoseBlockAsync();
                     coreHistory=await _session.CoreLogSummaryAsync();
                     // A firewall is blamed only when a blocker was seen at or after the start and

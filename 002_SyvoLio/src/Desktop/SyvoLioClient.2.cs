@@ -385,8 +385,9 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 _leasePollLife = polling;
                 try
                 {
-                    // A faulted session is moved to fallback before polling.
-                    if (_session.HasSession && _session.Snapshot.State == ConnectionState.Faulted)
+                    // A faulted session, or one whose capture the worker interrupted, is moved to
+                    // fallback before polling.
+                    if (_session.HasSession && _session.Snapshot.State is ConnectionState.Faulted or ConnectionState.Reconnecting)
                         await FaultRouting();
                     await PollLeases(polling.Token);
                     await RetryFallback(polling.Token);
