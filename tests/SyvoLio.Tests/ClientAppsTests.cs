@@ -175,7 +175,8 @@ public class ClientAppsTests(ControlServerFixture server, SkewedControlServerFix
         worker.StopCapture();
         await ClientRig.Eventually(() => Task.FromResult(worker.Calls.Count(c => c == "start") == 2), 20);
         // The stand-in worker reports no per-app capture, so the card shows the session's state.
-        await rig.Until(s => (bool)s["connection"]!["connected"]! && (string?)Card(s, "aurora-racers")["state"] == "healthy");
+        var state = await rig.Until(s => (bool)s["connection"]!["connected"]! && (string?)Card(s, "aurora-racers")["state"] == "healthy");
+        Assert.Null((string?)state["physicalNotice"]);
         Assert.Equal(["prepare", "start", "disconnect", "prepare", "start"], worker.Calls.Where(c => c != "update"));
         Assert.Contains(await server.Leases(rig.Device), l => (string?)l["state"] == "active" && (string?)l["id"] != (string?)first["id"]);
     }

@@ -35,9 +35,9 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     /// runs through RetryServerAction; the lease loop passes its cancellation and tries once, since
     /// it has its own backoff. The reply must hold exactly the requested games, and ApplyWorker
     /// brings the session in line before _liveApps, _leases and _serverApps change (automatic uses
-    /// the worker's reconnect path). Apps live again leave fallback with their errors. If the worker
-    /// step fails or the reply is refused, the server already holds the new set, so a sync of the
-    /// previous one is queued.
+    /// the worker's reconnect path). Apps live again leave fallback with their errors, and with the
+    /// last of them the notice that the tunnel stopped goes. If the worker step fails or the reply
+    /// is refused, the server already holds the new set, so a sync of the previous one is queued.
     /// </summary>
     async Task ApplyDesired(string? retry = null, bool reconnect = false, bool automatic = false, CancellationToken? cancellation = null)
     {
@@ -60,6 +60,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             if (_fallbackApps.Remove(id)) _appErrors.Remove(id);
             _reconnectApps.Remove(id);
         }
+        if (_fallbackApps.Count == 0 && _notice == TunnelStoppedNotice) _notice = null;
         PruneProbeSamples(); EnsureLeaseLoop(); UpdateTotals();
     }
 

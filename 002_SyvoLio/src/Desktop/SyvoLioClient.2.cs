@@ -427,12 +427,14 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
     }
+    /// <summary>FaultRouting's notice; ApplyDesired drops it once no app is left in fallback.</summary>
+    private const string TunnelStoppedNotice = "Tunnel stopped. Using normal connection.";
     internal async Task FaultRouting()
     {
         // Does nothing once banned.
         if (Banned)
             return;
-        _notice = "Tunnel stopped. Using normal connection.";
+        _notice = TunnelStoppedNotice;
         await _session.FaultAsync(_notice);
         // Reconnect is requested, so live apps are queued to try again.
         MoveToFallback("Networking worker stopped.", reconnect: true);

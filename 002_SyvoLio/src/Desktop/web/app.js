@@ -107,7 +107,9 @@ function library(s) {
 function locations(s, app) {
   const game = s.games.find(g => g.id === app.id);
   const ids = game && Array.isArray(game.server_ids) ? game.server_ids : null;
-  const servers = s.servers.filter(server => !ids || ids.includes(server.id));
+  // Ranked by measured latency, fastest first (latencyOrder); a location it leaves out goes last.
+  const rank = id => (i => i < 0 ? Infinity : i)(s.latencyOrder.indexOf(id));
+  const servers = s.servers.filter(server => !ids || ids.includes(server.id)).sort((a, b) => rank(a.id) - rank(b.id));
   const chosen = (s.preferences.locations || {})[app.id] || 'auto';
   return select(chosen, [['auto', 'Auto (fastest)'], ...servers.map(server => [server.id,
     `${server.name} · ${ms(server.latency)}${server.full ? ' · full' : ''}${server.available ? '' : ' · unavailable'}`, !server.available && server.id !== chosen])],
@@ -124,7 +126,11 @@ function apps(s) {
       h('div', { class: 'row' }, h('span', { class: 'badge' + (c.connected ? ' on' : '') }, c.state), h('span', { class: 'grow' }, c.locationText || c.detail || ''),
         c.working && h('span', { class: 'muted' }, 'Working…')),
       h('div', { class: 'stats' }, h('span', null, `↑ ${rate(c.uploadSpeed)}`), h('span', null, `↓ ${rate(c.downloadSpeed)}`),
-        h('span', null, `Sent ${bytes(c.uploadBytes)}`), h('span', null, `Received ${bytes(c.downloadBytes)}`))),
+        h('span', null, `Sent ${bytes(c.uploadBytes)}`), h('span', null, `Received ${bytes(c.downloadBytes)}`)),
+      c.connected && h('p', { class: 'muted', title: c.health ? `${c.health.check.tcpDetail} ${c.health.check.routeDetail}` : '' }, [
+        c.startedAt && `Connected since ${when(c.startedAt)}`, c.expires && `lease until ${when(c.expires * 1000)}`,
+        c.health && `health check ${c.health.check.success ? 'passed' : `failed ${c.health.consecutiveFailures}× (TCP ${c.health.check.tcpSuccess ? 'ok' : 'failed'}, route ${c.health.check.routeSuccess ? 'ok' : 'failed'})${c.health.lastSuccessAt ? `, last passed ${when(c.health.lastSuccessAt)}` : ''}`}`
+      ].filter(Boolean).join(' · '))),
     list.length ? list.map(app => h('div', { class: 'card' },
       h('div', { class: 'row' },
         h('input', { type: 'checkbox', class: 'switch', checked: app.enabled, title: app.enabled ? 'Turn off' : 'Turn on',
