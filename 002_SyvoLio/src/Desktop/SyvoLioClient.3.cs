@@ -48,10 +48,16 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         internal static SyvoLioClient ForVerification(string directory)
         {
                 TunRuntime.RequireInstalled(true);
+                return new SyvoLioClient(ApiClient(),directory,RoutingBackend.RequireAvailable,deferStartupWorker:true);
+        }
+        /// <summary>
+        /// The control server's client, as the main window and ForVerification use it.
+        /// </summary>
+        internal static HttpClient ApiClient()
+        {
                 // Proxies and redirects are off, and the connect limit is 8 seconds. Each Api call
                 // still applies its own 10 second limit on top of the 120 second client timeout.
-                var api=new HttpClient(new SocketsHttpHandler{UseProxy=false,AllowAutoRedirect=false,ConnectTimeout=TimeSpan.FromSeconds(8)}){BaseAddress=Server,Timeout=TimeSpan.FromSeconds(120)};
-                return new SyvoLioClient(api,directory,RoutingBackend.RequireAvailable,deferStartupWorker:true);
+                return new HttpClient(new SocketsHttpHandler{UseProxy=false,AllowAutoRedirect=false,ConnectTimeout=TimeSpan.FromSeconds(8)}){BaseAddress=Server,Timeout=TimeSpan.FromSeconds(120)};
         }
 
         private Dictionary<string,LiveConnectionApp> _liveApps=[];

@@ -8,7 +8,6 @@
  * through the client's DisposeAsync. The three VM test modes (Program.2.cs) run from
  * SyvoLioForm.2.cs instead of the normal start.
  */
-using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using Microsoft.Web.WebView2.Core;
@@ -43,10 +42,7 @@ internal sealed partial class SyvoLioForm : Form, IPageWindow
     public SyvoLioForm(string? testOutput, int soakSeconds, bool tray, bool routeSmoke)
     {
         (_testOutput, _soakSeconds, _routeSmoke, _hidden) = (testOutput, soakSeconds, routeSmoke, tray);
-        // As ForVerification's: no proxy, no redirects, 8 s to connect.
-        var api = new HttpClient(new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false, ConnectTimeout = TimeSpan.FromSeconds(8) })
-        { BaseAddress = SyvoLioClient.Server, Timeout = TimeSpan.FromSeconds(120) };
-        _client = new SyvoLioClient(api, null, RoutingBackend.RequireAvailable);
+        _client = new SyvoLioClient(SyvoLioClient.ApiClient(), null, RoutingBackend.RequireAvailable);
         _commands = new PageCommands(_client, this, new RouteOptimizer());
         _poster = new StatePoster(action => BeginInvoke(() => Safely(action)), PostState, _commands.StateMessage);
         // An unreadable Run key only means the setting shows off.

@@ -201,9 +201,9 @@ function troubleshoot(s) {
 }
 
 function route(s) {
-  // Settings never saved show the client's defaults: Europe, high accuracy, automatic protocol.
-  const r = model.route, p = s.preferences, chosen = p.routeRegions || ['Europe'];
-  const current = { regions: chosen, accuracy: p.routeAccuracy || 'high', protocol: p.routeProtocol || 'auto' };
+  // The client fills settings never saved with its defaults when it loads them.
+  const r = model.route, p = s.preferences, chosen = p.routeRegions;
+  const current = { regions: chosen, accuracy: p.routeAccuracy, protocol: p.routeProtocol };
   const save = changes => call('routeSettings', Object.assign({}, current, changes));
   const result = r.result, best = result && result.cities.find(c => c.latency != null);
   return [
