@@ -79,7 +79,7 @@ namespace ALU
                 }
                 else
                 {
-                    Process[] toKill = Process.GetProcessesByName("syvolio");
+                    Process[] toKill = processes;
 
                     foreach (Process proc in toKill)
                     {

@@ -175,8 +175,12 @@ internal static class DiagnosticTraffic
         if (api)
         {
             using var document = JsonDocument.Parse(buffer.AsMemory(0, length));
-            if (document.RootElement.GetProperty("version").GetInt32() != 1 ||
-                document.RootElement.GetProperty("nonce").GetString() != nonce)
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object ||
+                !root.TryGetProperty("version", out var version) || version.ValueKind != JsonValueKind.Number ||
+                !version.TryGetInt32(out var number) || number != 1 ||
+                !root.TryGetProperty("nonce", out var echoed) || echoed.ValueKind != JsonValueKind.String ||
+                echoed.GetString() != nonce)
                 throw new IOException("HTTPS nonce mismatch.");
         }
         else if (!Encoding.UTF8.GetString(buffer, 0, length).Contains("h=" + host + "\n", StringComparison.Ordinal))

@@ -212,10 +212,10 @@ internal sealed class PerAppCapture : IDisposable
         foreach (var app in desired.Apps)
         {
             // Once 10 or more counters exist and a new id arrives, counters of apps absent from
-            // the desired policy are pruned first.
+            // the desired policy are pruned first. Helper counters are left to AddDiagnostic.
             if (_counters.Count >= 10 && !_counters.ContainsKey(app.GameId))
             {
-                foreach (var stale in _counters.Keys.Where(k => !desired.Apps.Any(a => a.GameId == k))) _counters.TryRemove(stale, out _);
+                foreach (var stale in _counters.Keys.Where(k => !k.StartsWith("diagnostic-", StringComparison.Ordinal) && !desired.Apps.Any(a => a.GameId == k))) _counters.TryRemove(stale, out _);
             }
             _counters.TryAdd(app.GameId, new());
         }

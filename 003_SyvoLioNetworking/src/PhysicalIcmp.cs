@@ -55,7 +55,7 @@ internal static class PhysicalIcmp
                     !buffer.AsSpan(headerLength + 4, request.Length - 4).SequenceEqual(request.AsSpan(4)) ||
                     Checksum(buffer.AsSpan(headerLength, request.Length)) != 0)
                     continue;
-                return new ProbeResult(true, watch.Elapsed.TotalMilliseconds, "Physical IPv4 ICMP reply.", (int)socket.GetSocketOption(SocketOptionLevel.IP, UnicastInterface)!);
+                return new ProbeResult(true, watch.Elapsed.TotalMilliseconds, "Physical IPv4 ICMP reply.", IPAddress.NetworkToHostOrder((int)socket.GetSocketOption(SocketOptionLevel.IP, UnicastInterface)!));
             }
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)

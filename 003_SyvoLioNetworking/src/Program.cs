@@ -622,11 +622,11 @@ static partial class Program
                     using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     // The socket is bound to the physical source address and has option 31 set to
                     // the interface index in network byte order; the value read back from option
-                    // 31 is reported with the result.
+                    // 31 is turned back into host order and reported with the result.
                     socket.Bind(new IPEndPoint(source, 0));
                     socket.SetSocketOption(SocketOptionLevel.IP, (SocketOptionName)31, IPAddress.HostToNetworkOrder(index));
                     var watch = Stopwatch.StartNew(); await socket.ConnectAsync(new IPEndPoint(address, endpoint.Port), bounded.Token);
-                    result = new(true, watch.Elapsed.TotalMilliseconds, "Physical TCP connect.", (int)socket.GetSocketOption(SocketOptionLevel.IP, (SocketOptionName)31)!);
+                    result = new(true, watch.Elapsed.TotalMilliseconds, "Physical TCP connect.", IPAddress.NetworkToHostOrder((int)socket.GetSocketOption(SocketOptionLevel.IP, (SocketOptionName)31)!));
                 }
             }
             catch (Exception failure) when (failure is SocketException or OperationCanceledException or IOException or ObjectDisposedException) { result = new(false, null, "Physical probe unavailable."); }

@@ -230,12 +230,14 @@ public sealed partial class TunnelSession : ITunnelSession, IAsyncDisposable
         preflight();
         request.Policy.Validate();
         await gate.WaitAsync(token).ConfigureAwait(false);
+        // Refused before the try, so the live session keeps its state.
+        if (HasSession)
+        {
+            gate.Release();
+            throw new InvalidOperationException("Disconnect the current routing session first.");
+        }
         try
         {
-            if (HasSession)
-            {
-                throw new InvalidOperationException("Disconnect the current routing session first.");
-            }
             await EnsureWorker(token, automatic).ConfigureAwait(false);
             Interlocked.Increment(ref sessionEpoch);
             Set(ConnectionState.Starting, "Starting the tunnel.");
@@ -716,9 +718,9 @@ public sealed partial class TunnelSession : ITunnelSession, IAsyncDisposable
     /// <summary>
     /// Takes no cancellation token, so a withdrawal always runs to completion. The epoch rises
     /// first so pending updates return InterruptedUpdatePath. A disconnect is sent only when a
-    /// session or preparation exists and a client is present; a failed or unexpected reply disposes
-    /// the client instead of throwing. Session fields are then cleared regardless, while WorkerPid
-    /// and Stats are kept.
+    /// session or preparation exists and a client is present; a failed or unexpected reply drops
+    /// and disposes the client instead of throwing. Session fields are then cleared regardless,
+    /// while WorkerPid and Stats are kept.
     /// </summary>
     private async Task WithdrawAsync(string detail, ConnectionState state)
     {
@@ -741,7 +743,11 @@ public sealed partial class TunnelSession : ITunnelSession, IAsyncDisposable
                     }
                     catch
                     {
-                        await client.DisposeAsync().ConfigureAwait(false);
+                        // Cleared before disposal, as in RecoverWorker, so the next connect
+                        // launches a new worker.
+                        var failed = client;
+                        client = null;
+                        await failed.DisposeAsync().ConfigureAwait(false);
                     }
                 }
             }

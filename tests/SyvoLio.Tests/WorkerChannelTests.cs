@@ -16,7 +16,7 @@ public class WorkerChannelTests
     {
         public readonly ConcurrentQueue<string> Calls = new();
         public int Heartbeats, StatusCalls;
-        public Exception? StartFailure;
+        public Exception? StartFailure, DisconnectFailure;
         volatile string _state = "disconnected";
         /// <summary>Capture stops as when the routing core ends: status answers "faulted".</summary>
         public void StopCapture() => _state = "faulted";
@@ -38,7 +38,13 @@ public class WorkerChannelTests
             return Task.FromResult(new TunReply(7, id, _state, "stand-in", active ? 4242 : null,
                 Capture: active ? new(3, 1, 0) : null, CaptureHealth: active ? [new("srv-a", false, null)] : null));
         }
-        public Task Disconnect(CancellationToken token) { Calls.Enqueue("disconnect"); _state = "disconnected"; return Task.CompletedTask; }
+        public Task Disconnect(CancellationToken token)
+        {
+            Calls.Enqueue("disconnect");
+            if (DisconnectFailure is not null) throw DisconnectFailure;
+            _state = "disconnected";
+            return Task.CompletedTask;
+        }
         public TargetProbe[] DirectProbes(string method) => [];
         public CoreLogSummary ReadCoreLog() => CoreLogSummary.Unavailable;
         public DiagnosticJob? Diagnostic(string command) => null;
@@ -115,5 +121,24 @@ public class WorkerChannelTests
         await served!.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(6, worker.Heartbeats);
         Assert.Equal(["start", "start", "disconnect", "dispose"], worker.Calls);
+    }
+
+    [Fact]
+    public async Task AFailedDisconnectDropsTheWorkerAndTheNextConnectStartsANewOne()
+    {
+        var worker = new Session();
+        var served = new List<Task>();
+        await using var tunnel = new TunnelSession(token => Launch(worker, served.Add, token), () => { }, TimeSpan.FromHours(1));
+        await tunnel.ConnectAsync(Request());
+
+        worker.DisconnectFailure = new IOException("Capture could not be released.");
+        await tunnel.DisconnectAsync();
+        Assert.Equal(ConnectionState.Disconnected, tunnel.Snapshot.State);
+        // The refused worker is let go: its loop ends (on the same failure) before the next connect.
+        await Task.WhenAny(served[0], Task.Delay(10_000));
+        worker.DisconnectFailure = null;
+
+        await tunnel.ConnectAsync(Request());
+        Assert.Equal((ConnectionState.Healthy, 2), (tunnel.Snapshot.State, served.Count));
     }
 }

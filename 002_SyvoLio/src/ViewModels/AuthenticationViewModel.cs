@@ -214,6 +214,13 @@ namespace SyvoLio.ViewModels
 
             if (Statics.ClientUser.Expired || Statics.ClientUser.IBSng == null)
                 NavigateToExpired();
+            else if (Statics.ClientUser.Servers == null || Statics.ClientUser.Servers.Count <= 0)
+            {
+                // As on the saved-token path: an alert, and the form stays usable.
+                IsLabelVisible = false;
+                IsLoginButtonVisible = true;
+                Statics.ShowAlert("خطایی رخ داده است");
+            }
             else
                 NavigateToMain();
         }

@@ -106,7 +106,7 @@ namespace SyvoLio.ViewModels
         /// </summary>
         private string InstallDriver()
         {
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo =
                 {
@@ -119,8 +119,11 @@ namespace SyvoLio.ViewModels
                 }
             };
             process.Start();
-            process.WaitForExit();
+            // Both pipes are drained while the script runs, so a full pipe cannot block it.
+            var errors = process.StandardError.ReadToEndAsync();
             var result = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            errors.Wait();
             return result;
         }
         #endregion
