@@ -20,7 +20,7 @@ public class AluTests
             Add("../outside.txt", "escape");
         }
         File.WriteAllText(Path.Combine(install, "syvolio.dll"), "old");
-        var alu = AppContext.BaseDirectory.Replace(Path.Combine("tests", "SyvoLio.Tests"), "001_ALU") + "ALU.dll";
+        var alu = AppContext.BaseDirectory.Replace(Path.Combine("tests", "SyvoLio.Tests"), "ALU") + "ALU.dll";
         // In a process namespace of its own, ALU sees (and stops) no syvolio process of this machine.
         var start = new ProcessStartInfo("unshare", ["-pf", "--mount-proc", "dotnet", alu]) { WorkingDirectory = install, RedirectStandardError = true, RedirectStandardOutput = true };
         start.Environment["TMPDIR"] = temp;

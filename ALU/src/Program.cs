@@ -79,9 +79,7 @@ namespace ALU
                 }
                 else
                 {
-                    Process[] toKill = processes;
-
-                    foreach (Process proc in toKill)
+                    foreach (Process proc in processes)
                     {
                         proc.Kill();
                     }
