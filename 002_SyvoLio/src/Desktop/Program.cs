@@ -1,159 +1,133 @@
 /*
- * Defines the desktop client's data types: two IOException subclasses, records for per-game
- * choices and connected tunnels, a lease holder and a preferences reader. AppTrafficHistory keeps
- * a fixed ring of rate samples. Each sample's rate is worked out from the byte counters of the
- * sample before it. DesktopPreferences.Read takes the route settings out of the JSON before
- * binding the rest, then parses them on their own with defaults.
+ * Starts the app as one instance per Windows user, optionally in one of three VM test modes that
+ * need an output directory. A second launch signals a per-user event and exits, and the running
+ * instance then restores its window. Sessions are stored encrypted for the current user and
+ * discarded when unreadable or expired.
  */
-using System;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.Versioning;
-using System.Security.Principal;
+using System.Net;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using SyvoLio.Core;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.IO.Compression;
-using System.Net.Quic;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Authentication;
-using System.Windows.Forms;
-using WinFormsApp = System.Windows.Forms.Application;
 
 namespace SyvoLio.Desktop;
 
-sealed partial class SyvoLioClient : IAsyncDisposable
+static class Program
 {
-}
-
-/// <summary>
-/// Keeps the ClockEvidence it was built with and exposes it through Clock. Because it is an
-/// IOException, handlers for IOException also catch it.
-/// </summary>
-sealed class ClockSkewException(ClockEvidence clock) : IOException
-{
-    public ClockEvidence Clock { get; } = clock;
-}
-
-sealed record ConnectionAppPreference(string GameId, bool Enabled);
-
-sealed record AppTrafficSample(long Time, double Rate);
-
-/// <summary>One mapped game process's transfer and a one-minute transfer rate. Samples remain in monotonic time across a system time adjustment.</summary>
-sealed class AppTrafficHistory
-{
-    /// <summary>
-    /// 61 slots cover both ends of a 60000 ms window when samples are about a second apart.
-    /// Snapshot drops anything older than that.
-    /// </summary>
-    readonly AppTrafficSample[] _ring = new AppTrafficSample[61];
-    /// <summary>
-    /// _next is the slot for the next write, so the oldest stored sample sits at (_next - _count)
-    /// mod 61. Snapshot starts reading there.
-    /// </summary>
-    int _next, _count;
-    ulong _up, _down;
-    /// <summary>
-    /// These hold the previous sample's counters, time and active flag.
-    /// </summary>
-    long _at; bool _active;
-    public void Sample(ulong up, ulong down, bool active, long now) {
-        // Once a sample exists, a time that does not move forward is ignored. This keeps seconds
-        // above zero. The first sample is always stored with rate 0, because _active starts false.
-        if (_count > 0 && now <= _at) return;
-        double seconds = (now - _at) / 1000d;
-        // For example, up 1000→3000 and down 500→1500 over 2000 ms gives (2000+1000)/2 = 1500
-        // bytes per second. A counter that goes backwards, or an inactive side, gives 0.
-        double rate = active && _active && seconds > 0 && up >= _up && down >= _down
-            ? (up - _up + (double)(down - _down)) / seconds : 0;
-        _ring[_next] = new(now, rate);
-        _next = (_next + 1) % _ring.Length;
-        // The count stops at 61, so each new write overwrites the oldest sample.
-        _count = Math.Min(_count + 1, _ring.Length);
-        (_up, _down, _at, _active) = (up, down, now, active);
+  [STAThread]
+  static int Main(string[] args)
+  {
+    try{
+      var tests=new[]{Array.IndexOf(args,"--connect-smoke"),Array.IndexOf(args,"--connect-soak"),Array.IndexOf(args,"--route-smoke")}.Count(i=>i>=0);
+      if(tests>1)throw new ArgumentException("Choose one VM test mode.");
+      // With at most one test flag present, the largest index is that flag's position, or -1 when
+      // none is given.
+      var testOutputArgument=Math.Max(Array.IndexOf(args,"--route-smoke"),Math.Max(Array.IndexOf(args,"--connect-smoke"),Array.IndexOf(args,"--connect-soak")));
+      string? testOutput=testOutputArgument<0?null:
+        args.ElementAtOrDefault(testOutputArgument+1)??throw new ArgumentException("Give the test mode an output directory.");
+      // The soak length sits after the output directory and is clamped to 1–30, so "--connect-soak
+      // out 90" gives 30; a missing or non-numeric value gives 0.
+      var soakSeconds=Array.IndexOf(args,"--connect-soak")is>=0
+        &&int.TryParse(args.ElementAtOrDefault(Array.IndexOf(args,"--connect-soak")+2),out var parsedSeconds)
+        ?Math.Clamp(parsedSeconds,1,30):0;
+      if(testOutput!=null){
+        SyvoLio.Core.TunRuntime.RequireInstalled(true);
+        using var current=System.Diagnostics.Process.GetCurrentProcess();
+        current.PriorityClass=System.Diagnostics.ProcessPriorityClass.BelowNormal;
+      }
+      ApplicationConfiguration.Initialize();
+      // Both kernel object names include the user's SID, so each Windows user gets a separate
+      // instance.
+      var owner=System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value;
+      using var activate=new EventWaitHandle(false,EventResetMode.AutoReset,@"Local\SyvoLio-Show-"+owner);
+      using var mutex=new Mutex(false,@"Local\SyvoLio-"+owner);
+      // An abandoned mutex still grants ownership, so an instance that exited without releasing it
+      // does not block startup.
+      var owned=false;try{owned=mutex.WaitOne(0);}catch(AbandonedMutexException){owned=true;}
+      if(!owned){activate.Set();return 0;}
+      try{
+        // The tray flag is ignored in test modes.
+        using var form=new SyvoLioForm(testOutput,soakSeconds,testOutput==null&&args.Contains("--tray"),
+          Array.IndexOf(args,"--route-smoke")>=0);
+        RegisteredWaitHandle? activationWait=null;
+        // BeginInvoke needs a window handle, so the wait is registered only once it exists, and
+        // ??= keeps a recreated handle from registering twice.
+        form.HandleCreated+=(_,_)=>activationWait??=ThreadPool.RegisterWaitForSingleObject(activate,(_,_)=>{
+          try{form.BeginInvoke(form.RestoreWindow);}catch(InvalidOperationException){}
+        },null,-1,false);
+        // Unregistering after the message loop stops further callbacks into the disposed form.
+        try{Application.Run(form);}finally{activationWait?.Unregister(null);}
+        return form.TestExitCode;
+      }finally{mutex.ReleaseMutex();}
+    }catch(Exception ex){
+      // Any startup failure, including bad test arguments, is shown in a message box and gives
+      // exit code 1.
+      MessageBox.Show(ex.Message,"SyvoLio could not start",MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;
     }
-
-    /// <summary>Recent history. A sample older than one minute is not returned.</summary>
-    public AppTrafficSample[] Snapshot(long now) => Enumerable.Range(0, _count)
-        .Select(i => _ring[(_next - _count + i + _ring.Length) % _ring.Length])
-        .Where(s => s.Time >= now - 60000).ToArray();
+  }
 }
 
-/// <summary>A connected selective tunnel.</summary>
-sealed record LiveConnectionApp(
-    string GameId,
-    string Name,
-    string LeaseId,
-    string ServerId,
-    JsonObject Location,
-    AppRoutingRules Rules,
-    string Host,
-    int Port);
-
-/// <summary>
-/// Data is a writable field but Outbound is readonly, so the lease JSON can be replaced while the
-/// tunnel stays the same.
-/// </summary>
-sealed class LiveConnectionLease(JsonObject data, TunnelOutbound outbound)
+sealed record RememberedSession(string Token,string Email,long ExpiresAt);
+sealed class RememberedSessionStore(string directory)
 {
-    public JsonObject Data = data;
-    public readonly TunnelOutbound Outbound = outbound;
-    public int Failures;
-    public DateTimeOffset NextCheck;
-}
-
-sealed class DesktopPreferences
-{
-    public string? AccountBanReason { get; set; }
-    public bool TrayNoticeShown { get; set; }
-    public List<string>? UpdateNoticesShown { get; set; }
-    public string? HighestUpdateSeen { get; set; }
-    public string? Method { get; set; }
-    public int Minutes { get; set; }
-    public List<string>? HiddenProbeTargets { get; set; }
-    public List<string>? RouteRegions { get; set; }
-    public string? RouteAccuracy { get; set; }
-    public string? RouteProtocol { get; set; }
-    public string? Profile { get; set; }
-    public List<string>? Favorites { get; set; }
-    public List<ConnectionAppPreference>? ConnectionApps { get; set; }
-    public Dictionary<string, string>? Locations { get; set; }
-    // Unknown scalar spellings do not fail the read; the setting falls back to its default.
-    public static DesktopPreferences Read(string json) {
-        // Invalid JSON makes Parse throw, and the fallbacks below do not catch that.
-        var o = JsonNode.Parse(json)!.AsObject();
-        // This separates a missing key from one present with null. Only a missing RouteRegions
-        // lets the older single-string RouteRegion be used, passed on as a one-element array.
-        bool hasRegions = o.ContainsKey("RouteRegions") || o.ContainsKey("routeRegions");
-        var regionsNode = o["RouteRegions"] ?? o["routeRegions"];
-        var oldRegion = o["RouteRegion"] ?? o["routeRegion"];
-        var accuracyNode = o["RouteAccuracy"] ?? o["routeAccuracy"];
-        var protocolNode = o["RouteProtocol"] ?? o["routeProtocol"];
-        o.Remove("RouteAccuracy"); o.Remove("routeAccuracy"); o.Remove("RouteProtocol"); o.Remove("routeProtocol");
-        o.Remove("RouteRegions"); o.Remove("routeRegions"); o.Remove("RouteRegion"); o.Remove("routeRegion");
-        // The route keys were removed, so only the other properties bind. Default options match
-        // names case-sensitively.
-        var r = JsonSerializer.Deserialize<DesktopPreferences>(o) ?? new();
-        try { r.RouteRegions = [.. RouteOptimizer.ReadRegions(hasRegions ? regionsNode : (oldRegion as JsonValue)?.TryGetValue<string>(out var old) == true ? new JsonArray(old) : null)]; }
-        catch (ArgumentException) { r.RouteRegions = ["Europe"]; }
-        // Bad accuracy or protocol values fall back to "high" or "auto".
-        try { r.RouteAccuracy = RouteOptimizer.ReadAccuracy(accuracyNode); } catch (ArgumentException) { r.RouteAccuracy = "high"; }
-        try { r.RouteProtocol = RouteOptimizer.ReadProtocol(protocolNode); } catch (ArgumentException) { r.RouteProtocol = "auto"; }
-        return r;
+  static readonly byte[] Entropy=System.Text.Encoding.UTF8.GetBytes("SyvoLio.Desktop.remembered-session.v1");
+  readonly string _path=Path.Combine(directory,"session.dat");
+  public RememberedSession? Load()
+  {
+    try
+    {
+      var protectedBytes=File.ReadAllBytes(_path);
+      var plain=System.Security.Cryptography.ProtectedData.Unprotect(
+        protectedBytes,Entropy,System.Security.Cryptography.DataProtectionScope.CurrentUser);
+      var session=JsonSerializer.Deserialize<RememberedSession>(plain);
+      // ExpiresAt is in Unix seconds and must lie in the future.
+      if(session is not null&&!string.IsNullOrWhiteSpace(session.Token)
+        &&!string.IsNullOrWhiteSpace(session.Email)
+        &&session.ExpiresAt>DateTimeOffset.UtcNow.ToUnixTimeSeconds())return session;
     }
+    catch(System.Security.Cryptography.CryptographicException){}
+    catch(JsonException){}
+    catch(FileNotFoundException){return null;}
+    // Corrupt, incomplete or expired data is deleted so it is not read again; a missing file
+    // returns null without deleting.
+    Delete();
+    return null;
+  }
+  public void Save(RememberedSession session)
+  {
+    var protectedBytes=System.Security.Cryptography.ProtectedData.Protect(
+      JsonSerializer.SerializeToUtf8Bytes(session),Entropy,
+      System.Security.Cryptography.DataProtectionScope.CurrentUser);
+    // Writing a temporary file and then moving it over the target keeps a partial write from
+    // replacing a good session.
+    File.WriteAllBytes(_path+".tmp",protectedBytes);
+    File.Move(_path+".tmp",_path,true);
+  }
+  public void Delete()
+  {
+    File.Delete(_path);
+    File.Delete(_path+".tmp");
+  }
 }
-
-/// <summary>This build cannot safely run the live protocol.</summary>
-sealed class UpdateRequiredException(string message) : IOException(message);
+/// <summary>
+/// A blank message falls back to the base default message, while Reason keeps the text as given.
+/// </summary>
+sealed class AccountBannedException(string message):IOException(string.IsNullOrWhiteSpace(message)?null:message)
+{public string Reason{get;}=message;}
+sealed class ApiException(HttpStatusCode statusCode,string message,string? code=null,
+  string? gameId=null,int? maxApps=null):IOException(message)
+{
+  public HttpStatusCode StatusCode{get;}=statusCode;public string? Code{get;}=code;
+  public int? RetryAfterSeconds{get;init;}public string? GameId{get;}=gameId;
+  public int? MaxApps{get;}=maxApps;
+}
+sealed record RouteEndpoint(string Region,string City,string CountryCode,string Provider,string Host,int Port=443,bool SyvoLioServer=false,string? Country=null);
+sealed record RouteQuality(double? Median,double? Jitter,double Loss)
+{
+  /// <summary>
+  /// For a median of 40 and jitter of 5 the score is 45; it is null if either is missing.
+  /// </summary>
+  public double? Score=>Median is null||Jitter is null?null:Median.Value+Jitter.Value;
+  /// <summary>
+  /// With no median the result is "No answer" whatever the loss; otherwise loss above 20 makes it
+  /// "Unstable".
+  /// </summary>
+  public string Status=>Median is not null?Loss>20?"Unstable":"Stable":"No answer";
+}
