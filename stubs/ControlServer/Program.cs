@@ -97,7 +97,7 @@ app.MapGet("/assets/artwork/{name}", (HttpContext c, string name) =>
     return bytes is null ? Send(c, denied!) : Results.Bytes(bytes, "image/png");
 });
 
-// ---- The desktop's API (Api in SyvoLioClient.9.cs: /api/v1/ + path, Authorization: Bearer) -----
+// ---- The desktop's API (Api in SyvoLioClient.Api.cs: /api/v1/ + path, Authorization: Bearer) -----
 
 var api = app.MapGroup("/api/v1");
 api.MapPost("/auth/login", (HttpContext c) => WithBody(c, 4096, state.Login));

@@ -1,6 +1,6 @@
 /*
  * Runs the desktop client's account, library and routing state against the control server. Every
- * server call goes through Api (SyvoLioClient.9.cs), which sends the bearer token under a time
+ * server call goes through Api (SyvoLioClient.Api.cs), which sends the bearer token under a time
  * limit and turns a 403 account_banned reply into an AccountBannedException. Sign-in and session restore set
  * the token, then RefreshCore loads the profile, bootstrap settings and catalog into the library
  * cache. A ban clears that state and cancels _networkLife, which every network wait links to.
@@ -35,7 +35,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 // Takes the first name that is not blank, so a blank catalog name falls through to
                 // the location's name.
                 var region=new[]{route?["name"]?.ToString(),location?["name"]?.ToString()}.FirstOrDefault(n=>!string.IsNullOrWhiteSpace(n));
-                var server=(JsonNode?)route??location;
+                var server=route??location;
                 var city=server?["city"]?.ToString()??id??"Server";
                 return LocationSelection.Label(region,city,server?["country_code"]?.ToString())!;
         }
@@ -56,7 +56,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         internal static HttpClient ApiClient()
         {
                 // Proxies and redirects are off, and the connect limit is 8 seconds. Each Api call
-                // still applies its own 10 second limit on top of the 120 second client timeout.
+                // still applies its own 15 second limit (110 for PUT apps) on top of the 120 second client timeout.
                 return new HttpClient(new SocketsHttpHandler{UseProxy=false,AllowAutoRedirect=false,ConnectTimeout=TimeSpan.FromSeconds(8)}){BaseAddress=Server,Timeout=TimeSpan.FromSeconds(120)};
         }
 
@@ -110,7 +110,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         private string _referenceIp="1.1.1.1";
         private TrafficStats _lastStats=new(0,0);
         private readonly ConcurrentDictionary<string,(string Key,GameDirectSample[]Samples)> _gameDirect=[];
-        private readonly Dictionary<string,(Task Task,long Key)> _gameProbeTasks=[];
+        private readonly Dictionary<string,(Task Task,long StartedAt)> _gameProbeTasks=[];
         /// <summary>
         /// Allows at most two game probes to run at once.
         /// </summary>
@@ -147,7 +147,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 // The capture time defaults to Unix seconds in UTC.
                 _leaseDelay=leaseDelay??((interval,token)=>Task.Delay(interval,token));_captureTime=captureTime??(()=>DateTimeOffset.UtcNow.ToUnixTimeSeconds());_networkingPrepared=deferStartupWorker;
                 _actionRetryWindow=actionRetryWindow??TimeSpan.FromSeconds(20);_directProbe=directProbe;
-                var directory=preferencesDirectory??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SyvoLio");_updates=updates??new UpdateService(_api);_updatesDirectory=Path.Combine(directory,"updates");var install=launchUpdate??(path=>{using(UpdateService.Launch(path,false)){}});_launchUpdate=install;_remembered=new RememberedSessionStore(directory);_supportQueue=new SupportReportQueue(directory);_apiLog=new ClientApiLog(directory);
+                var directory=preferencesDirectory??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SyvoLio");_updates=updates??new UpdateService(_api);_updatesDirectory=Path.Combine(directory,"updates");_launchUpdate=launchUpdate??(path=>{using(UpdateService.Launch(path,false)){}});_remembered=new RememberedSessionStore(directory);_supportQueue=new SupportReportQueue(directory);_apiLog=new ClientApiLog(directory);
                 // The saved library is loaded here, so cached games and servers are available
                 // before any sign-in.
                 _library=new LibraryCache(directory);_libraryClock=libraryClock??TimeProvider.System;_librarySchedule=new LibraryRefreshSchedule(_libraryClock,libraryRandom??Random.Shared.NextDouble);LoadLibrary();
@@ -208,8 +208,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         /// </summary>
         public async Task<IReadOnlyDictionary<string,int>> RouteTargetCounts(CancellationToken token=default)
         {
-                var regions=RouteOptimizer.Regions;
-                var selected=RouteOptimizer.SelectedTargets(regions,await LoadRouteTargets(token),SignedIn?Servers():[]);
+                var selected=RouteOptimizer.SelectedTargets(RouteOptimizer.Regions,await LoadRouteTargets(token),SignedIn?Servers():[]);
                 return RouteOptimizer.Regions.ToDictionary(region=>region,region=>selected.Count(t=>t.Region==region));
         }
         /// <summary>

@@ -7,7 +7,7 @@
  * and a verdict and report are built unless the signed-in email changed meanwhile.
  * CopySupportReport turns that report into text, and SupportReportLoop retries queued support
  * reports every 30 seconds. RunLegacyTroubleshoot and its tunnel window now sit out of the build in
- * src/Legacy; the current run is RunDiagnosticAsync (SyvoLioClient.11.cs), which reuses the helpers
+ * src/Legacy; the current run is RunDiagnosticAsync (SyvoLioClient.Troubleshoot.cs), which reuses the helpers
  * here.
  */
 using System.Diagnostics;

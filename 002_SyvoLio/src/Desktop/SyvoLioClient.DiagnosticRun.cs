@@ -31,8 +31,8 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         /// </summary>
         internal async Task CheckAsync(string id, string title, Func<CancellationToken, Task<string>> action)
         {
-            aed.CheckResult(PendingCheck(id, title));
-            aed.CheckResult(await RetryCheck(id, title, action, life.Token));
+            owner.CheckResult(PendingCheck(id, title));
+            owner.CheckResult(await RetryCheck(id, title, action, life.Token));
         }
 
         internal async Task HttpsCheckAsync(string id, string title, Uri target)
@@ -55,14 +55,14 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         /// normalId renames the normal-helper result. The IPv6 result is added only when the
         /// default name is kept.
         /// </summary>
-        internal async Task PreflightSlowAsync(string normalId = "normal-helper", bool preflight = false)
+        internal async Task ActiveChecksAsync(string normalId = "normal-helper", bool preflight = false)
         {
             // A null job means the worker has no active checks; a single skipped result is
             // recorded instead.
-            DiagnosticJob? job = await aed._session.DiagnosticAsync(preflight ? "preflight" : "start", life.Token);
+            DiagnosticJob? job = await owner._session.DiagnosticAsync(preflight ? "preflight" : "start", life.Token);
             if (job is null)
             {
-                aed.CheckResult(SkippedCheck("capture-helper", "App capture", "Worker does not support active checks."));
+                owner.CheckResult(SkippedCheck("capture-helper", "App capture", "Worker does not support active checks."));
                 return;
             }
             var started = Stopwatch.StartNew();
@@ -71,13 +71,13 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             while (job.State == "running" && started.ElapsedMilliseconds < 27000)
             {
                 await Task.Delay(250, life.Token);
-                DiagnosticJob? next = await aed._session.DiagnosticAsync("poll", life.Token);
+                DiagnosticJob? next = await owner._session.DiagnosticAsync("poll", life.Token);
                 if (next is null || next.Id != job.Id) break;
                 job = next;
             }
             // A job still running at the deadline is cancelled, but its partial lease results are
             // still reported below.
-            if (job.State == "running") await aed._session.DiagnosticAsync("cancel", life.Token);
+            if (job.State == "running") await owner._session.DiagnosticAsync("cancel", life.Token);
             foreach (ActiveLeaseCheck active in job.Leases)
             {
                 // The normal outbound gets no suffix. Other tags get ":" plus their label from
@@ -88,17 +88,17 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 // are added to Detail so results can be traced back.
                 foreach (DiagnosticCheck check in active.Checks.Where(c =>
                          c.Id is "normal-helper" or "capture-helper" or "tunnel-tcp" or "tunnel-udp" or "tunnel-https" or "tunnel-independent" or "driver-not-loaded"))
-                    aed.CheckResult(check with { Id = check.Id == "normal-helper" ? normalId : check.Id + suffix, Detail = check.Detail + $" [job {job.Id}; generation {active.Generation}; worker {job.WorkerPid}/{job.WorkerStartedAt}]" });
+                    owner.CheckResult(check with { Id = check.Id == "normal-helper" ? normalId : check.Id + suffix, Detail = check.Detail + $" [job {job.Id}; generation {active.Generation}; worker {job.WorkerPid}/{job.WorkerStartedAt}]" });
                 // An IPv6 failure on the normal outbound is shown as a warning instead of a
                 // failure.
                 if (normalId == "normal-helper" && active.OutboundTag == "normal" &&
                     active.Checks.FirstOrDefault(c => c.Id == "ordinary-helper-ipv6") is { } ipv6)
-                    aed.CheckResult(ipv6 with { Id = "normal-ipv6", State = ipv6.State == "fail" ? "warning" : ipv6.State });
+                    owner.CheckResult(ipv6 with { Id = "normal-ipv6", State = ipv6.State == "fail" ? "warning" : ipv6.State });
             }
             // Every lease tag missing from the job gets a skipped result, so each path still has
             // an entry.
             foreach (string tag in leaseTags.Keys.Where(tag => !job.Leases.Any(l => l.OutboundTag == tag)))
-                aed.CheckResult(SkippedCheck("capture-helper:" + leaseTags[tag], "App capture", "Lease untested within the job deadline or grant changed."));
+                owner.CheckResult(SkippedCheck("capture-helper:" + leaseTags[tag], "App capture", "Lease untested within the job deadline or grant changed."));
         }
 
         internal async Task WindowsDiagnosticsAsync()
@@ -106,14 +106,14 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             // The environment is stored for later use. If the read throws, the exception
             // propagates and no pass is recorded.
             environment = await WindowsDiagnosticEnvironment.ReadAsync();
-            aed.CheckResult(new DiagnosticCheck("environment", "PC", "pass",
+            owner.CheckResult(new DiagnosticCheck("environment", "PC", "pass",
                 "Adapter, proxy and security software inventory collected.", Array.Empty<DiagnosticAttempt>()));
         }
 
         internal async Task<ClockEvidence?> ClockAsync()
         {
             // The clock is kept on the run so ResultPaths can pass it to Evaluate.
-            clock = await aed.ReadClock(life.Token);
+            clock = await owner.ReadClock(life.Token);
             return clock;
         }
 
@@ -121,13 +121,13 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         /// Uses Server when the API client has no base address.
         /// </summary>
         internal Task<string> ApiDnsAsync(CancellationToken ct) =>
-            DiagnosticDns((aed._api.BaseAddress ?? Server).Host, ct);
+            DiagnosticDns((owner._api.BaseAddress ?? Server).Host, ct);
 
         /// <summary>
         /// Only the "fail" state counts; warnings and skips do not.
         /// </summary>
         internal bool HasFailed(string id) =>
-            aed._diagnosticChecks.Any(c => c.Id == id && c.State == "fail");
+            owner._diagnosticChecks.Any(c => c.Id == id && c.State == "fail");
 
         /// <summary>
         /// The app name is cut through Safe with 320 before it goes into the title.
@@ -145,7 +145,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         {
             // Keeps checks with no lease suffix plus those ending in ":" + id. With labels fra and
             // ams, Path("fra") keeps "dns" and "tunnel-tcp:fra" but drops "tunnel-tcp:ams".
-            DiagnosticCheck[] checks = run.aed._diagnosticChecks
+            DiagnosticCheck[] checks = run.owner._diagnosticChecks
                 .Where(c => !run.leaseTags.Values.Any(other => c.Id.EndsWith(":" + other, StringComparison.Ordinal)) ||
                             c.Id.EndsWith(":" + id, StringComparison.Ordinal))
                 .ToArray();

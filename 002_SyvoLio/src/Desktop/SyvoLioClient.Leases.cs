@@ -5,8 +5,8 @@
  * due lease (GET connections/{id}), stops the ones the server ended and renews the worker's capture
  * grants; RetryFallback brings queued fallback apps back with backoff. Grants builds those capture
  * grants. After sign-in, RefreshLoginUpdateNotice loads the library and saves a remembered
- * session. The rest joins the troubleshoot run in SyvoLioClient.11.cs to DiagnosticRun
- * (SyvoLioClient.7.cs): the run in progress carries the check's lifetime and lease maps, and
+ * session. The rest joins the troubleshoot run in SyvoLioClient.Troubleshoot.cs to DiagnosticRun
+ * (SyvoLioClient.DiagnosticRun.cs): the run in progress carries the check's lifetime and lease maps, and
  * CheckNetwork, CheckApi and CheckNormalPath record their rows through it.
  */
 using System.Net;
@@ -27,7 +27,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     /// is live, so the rows read "Current location". The argument is a server id, or null for the
     /// first live app's location.
     /// </summary>
-    Func<string?, string>? _locationProvider => _location is null ? null : serverId => ServerLabel(_location, serverId);
+    Func<string?, string>? LiveLocationLabel => LiveLocation is null ? null : serverId => ServerLabel(LiveLocation, serverId);
 
     /// <summary>
     /// Sends the desired apps to the server and routes what it grants. DesiredRequest builds the
@@ -179,7 +179,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     /// The worker's active test (preflight for the temporary capture, otherwise a full start), its
     /// normal-path row named id and one row set per lease.
     /// </summary>
-    Task CheckNormalPath(string id, bool preflight) => _diagnosticRun!.PreflightSlowAsync(id, preflight);
+    Task CheckNormalPath(string id, bool preflight) => _diagnosticRun!.ActiveChecksAsync(id, preflight);
 
     /// <summary>
     /// The state of one troubleshoot run. leaseTags maps outbound tags to lease ids, which end the
@@ -187,7 +187,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     /// </summary>
     private sealed partial class DiagnosticRun
     {
-        public SyvoLioClient aed = null!;
+        public SyvoLioClient owner = null!;
         public CancellationTokenSource life = null!;
         public Dictionary<string, string> leaseTags = [];
         public Dictionary<string, string> leaseLabels = [];
@@ -197,6 +197,6 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
 
         /// <summary>A TCP row to host:port, optionally bound to the physical adapter.</summary>
         internal Task PortCheckAsync(string id, string title, string host, int port, bool physical)
-            => aed.DiagnosticConnect(id, title, host, port, physical);
+            => owner.DiagnosticConnect(id, title, host, port, physical);
     }
 }

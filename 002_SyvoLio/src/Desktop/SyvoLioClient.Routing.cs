@@ -36,12 +36,12 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             var accepted = ReadApps(await PutApps(_serverApps, deadline.Token));
             // Both id lists are sorted before comparing, so order is ignored but any missing or
             // extra id fails; desired {a,b} against accepted {b,a} passes, accepted {a} throws.
-            if (!accepted.Item1.Keys.OrderBy(x => x).SequenceEqual(
+            if (!accepted.Apps.Keys.OrderBy(x => x).SequenceEqual(
                 _serverApps.Select(a => a!["game_id"]!.ToString()).OrderBy(x => x)))
                 throw new IOException("The server returned a different desired app set.");
             // Applied before the fields are assigned, so if ApplyWorker throws the previous live
             // apps and leases stay and the sync is retried later.
-            await ApplyWorker(accepted.Item1, accepted.Item2, _fallbackApps.Values);
+            await ApplyWorker(accepted.Apps, accepted.Leases, _fallbackApps.Values);
             (_liveApps, _leases) = accepted;
             _pendingAppsSync = false;
             _syncFailures = 0;
@@ -137,7 +137,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 if (data["state"]?.ToString() != "active" || data["expires"]!.GetValue<long>()
                     <= _captureTime())
                     throw new IOException("Connection expired before routing started. Using normal connection.");
-                // Fresh server data replaces the lease's data, so UpdateTotals and _expires read
+                // Fresh server data replaces the lease's data, so UpdateTotals and EarliestExpiry read
                 // confirmed values.
                 lease.Data = data;
                 startupConfirmations[id] = _captureTime() + 20;
@@ -251,8 +251,8 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     private void UpdateTotals()
     {
         // Sums upload and download across all lease data; a missing field counts as zero.
-        _session.UpdateServerStats(_leases.Values.Aggregate(0UL, (n, l) => n + (ulong)(l.Data["upload"]?.GetValue<ulong>() ?? 0)),
-            _leases.Values.Aggregate(0UL, (n, l) => n + (ulong)(l.Data["download"]?.GetValue<ulong>() ?? 0)));
+        _session.UpdateServerStats(_leases.Values.Aggregate(0UL, (n, l) => n + (l.Data["upload"]?.GetValue<ulong>() ?? 0)),
+            _leases.Values.Aggregate(0UL, (n, l) => n + (l.Data["download"]?.GetValue<ulong>() ?? 0)));
     }
     /// <summary>
     /// Handles a lease the server ended. A ban reason goes straight to HandleBan; otherwise the
@@ -486,8 +486,8 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 seconds > 0 && app.Download >= previous.Download ? (app.Download - previous.Download) / seconds : 0);
         }
         // Totals include only live apps, not fallback ones.
-        _uploadSpeed = _liveApps.Keys.Sum(id => _appTraffic.GetValueOrDefault(id).Item4);
-        _downloadSpeed = _liveApps.Keys.Sum(id => _appTraffic.GetValueOrDefault(id).Item5);
+        _uploadSpeed = _liveApps.Keys.Sum(id => _appTraffic.GetValueOrDefault(id).UploadRate);
+        _downloadSpeed = _liveApps.Keys.Sum(id => _appTraffic.GetValueOrDefault(id).DownloadRate);
         // Entries for games no longer in preferences are dropped.
         foreach (var id in _appTraffic.Keys.Where(id =>
             !Preferences.ConnectionApps.Any(a => a.GameId == id)).ToArray())
@@ -514,7 +514,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     {
         // Sampled first so the returned states use current rates.
         SampleAppTraffic();
-        return Preferences.ConnectionApps.Select<ConnectionAppPreference, object>(FallbackConnectionApp).ToArray();
+        return Preferences.ConnectionApps.Select<ConnectionAppPreference, object>(ConnectionAppState).ToArray();
     }
     internal string ArtworkDirectory => _library.ArtworkDirectory;
     internal DateTimeOffset? NextLibraryRefresh => _librarySchedule.Next;
@@ -539,12 +539,12 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
     /// <summary>
     /// With several live apps the first in dictionary order is used.
     /// </summary>
-    private JsonObject? _location => _liveApps.Values.FirstOrDefault()?.Location;
+    private JsonObject? LiveLocation => _liveApps.Values.FirstOrDefault()?.Location;
     private string? GameName => _liveApps.Values.FirstOrDefault()?.Name;
     /// <summary>
     /// Earliest expiry across leases; a missing field counts as 0, and no leases gives 0.
     /// </summary>
-    private long _expires => _leases.Values
+    private long EarliestExpiry => _leases.Values
         .Select(l => l.Data["expires"]?.GetValue<long>() ?? 0L)
         .DefaultIfEmpty()
         .Min();
@@ -574,7 +574,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 + (_session.Snapshot.State == ConnectionState.Degraded ? " · Check tunnel" : "");
         }
     }
-    private string LocationText => _location is null
+    private string LocationText => LiveLocation is null
         ? "Choose a location"
-        : LocationSelection.Text(ServerLabel(_location, null), _location["mode"]?.ToString() ?? "auto");
+        : LocationSelection.Text(ServerLabel(LiveLocation, null), LiveLocation["mode"]?.ToString() ?? "auto");
 }

@@ -117,8 +117,8 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 downloadBytes = stats.Download,
                 uploadSpeed = _uploadSpeed,
                 downloadSpeed = _downloadSpeed,
-                expires = _expires, working = _busy, notice = ServerMessage,
-                location = _location, locationText = _location == null ? null : LocationText,
+                expires = EarliestExpiry, working = _busy, notice = ServerMessage,
+                location = LiveLocation, locationText = LiveLocation == null ? null : LocationText,
                 health = snapshot.Health, mode = TunRuntime.CorePath
             },
             latencySamples = labels.Select(p => new { id = p.Key, label = p.Value }), appLatencySamples = samples,
@@ -156,8 +156,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         .OfType<LiveConnectionApp>()];
     void PruneProbeSamples()
     {
-        var targets = ProbeLabels();
-        _samples.RetainTargets(targets.Keys.ToHashSet());
+        _samples.RetainTargets(ProbeLabels().Keys.ToHashSet());
     }
     /// <summary>
     /// Uses the same gating as ProbeLabels. The router is probed by ICMP at the gateway (an empty
@@ -351,9 +350,8 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             // A probe is not restarted while one is running or within 15 s of the last start. For
             // example, a probe started at 100000 is skipped at 110000 and restarted at 115000.
             if (_gameProbeTasks.TryGetValue(app.GameId, out var probe)
-                && (!probe.Item1.IsCompleted || Environment.TickCount64 - probe.Item2 < 15_000)) continue;
-            var task = ProbeGameDirect(app.GameId, key, target, _networkLife.Token);
-            _gameProbeTasks[app.GameId] = (task, Environment.TickCount64);
+                && (!probe.Task.IsCompleted || Environment.TickCount64 - probe.StartedAt < 15_000)) continue;
+            _gameProbeTasks[app.GameId] = (ProbeGameDirect(app.GameId, key, target, _networkLife.Token), Environment.TickCount64);
         }
     }
 

@@ -31,7 +31,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         _troubleshootRunning=true;_troubleshootReport=null;_reportStatus="";_reportOwner=_email;_troubleshootStage="Checking internet…";
         // Later steps compare against these values, so a sign-out or an account switch during the
         // check stops the temporary connection and suppresses the report.
-        var signedInAtStart=_email;var sessionAtStart=_token;
+        var emailAtStart=_email;var tokenAtStart=_token;
         var requestedAt=DateTimeOffset.UtcNow;var diagnosticTimer=Stopwatch.StartNew();
         // connected starts as the earlier state and becomes true once temporary capture is
         // confirmed. It feeds the verdict and the report.
@@ -42,7 +42,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         _diagnosticChecks=Array.Empty<DiagnosticCheck>();
         // A recorded worker pid whose process has exited adds a failing worker row. So does one
         // that no longer exists, which GetProcessById reports with ArgumentException.
-        var workerPid=_session.Snapshot.WorkerPid;if(workerPid is int workerProcessId)
+        if(_session.Snapshot.WorkerPid is int workerProcessId)
         {try{using var worker=Process.GetProcessById(workerProcessId);if(worker.HasExited)CheckResult(new DiagnosticCheck("worker-stopped","Networking worker","fail","The authenticated worker process exited.",[]));}
         catch(ArgumentException){CheckResult(new DiagnosticCheck("worker-stopped","Networking worker","fail","The authenticated worker process is absent.",[]));}}
         // Capture health is read up front only when a session already exists, stamped with the
@@ -52,10 +52,10 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
         using var life=CancellationTokenSource.CreateLinkedTokenSource(_life.Token,_networkLife.Token);
         // The run carries this check's lifetime and lease maps; CheckNetwork, CheckApi and
         // CheckNormalPath record through it, and ResultPaths builds the per-lease paths from it.
-        var run=_diagnosticRun=new DiagnosticRun{aed=this,life=life,leaseTags=leaseTags,leaseLabels=leaseLabels};
+        var run=_diagnosticRun=new DiagnosticRun{owner=this,life=life,leaseTags=leaseTags,leaseLabels=leaseLabels};
         // These defaults go into the report if collection fails or never runs. The environment has
         // only the OS version filled in.
-        ClockEvidence?clock=null;DiagnosticEnvironment environment=new(Environment.OSVersion.VersionString,"Unavailable",[],[],[],[],"Unavailable","Unavailable",[]);BlockDiagnosis?block=null;CoreLogSummary?coreHistory=null;bool turnedOff=false;bool capture=false,prepared=false;string? createdLease=null;
+        ClockEvidence?clock=null;DiagnosticEnvironment environment=new(Environment.OSVersion.VersionString,"Unavailable",[],[],[],[],"Unavailable","Unavailable",[]);BlockDiagnosis?block=null;CoreLogSummary?coreHistory=null;bool turnedOff=false;bool capture=false,holdsGate=false;string? createdLease=null;
         Task environmentTask=Task.CompletedTask,clockTask=Task.CompletedTask,networkChecks=Task.CompletedTask;
         try{
             try{
@@ -75,7 +75,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 // When all four TCP rows failed, no public path works, so the rest is abandoned.
                 // The exception reaches the generic catch and becomes a skipped "active-job" row.
                 if(new[]{"normal-reference","normal-reference-secondary","physical-reference","physical-secondary"}.All(id=>_diagnosticChecks.Any(c=>c.Id==id&&c.State=="fail")))throw new IOException("Both independent public paths failed.");
-                if(_token!=null&&signedInAtStart==_email&&sessionAtStart==_token)
+                if(_token!=null&&emailAtStart==_email&&tokenAtStart==_token)
                 {
                     if(wasConnected&&_session.Snapshot.WorkerPid is not int)CheckResult(new DiagnosticCheck("worker-stopped","Networking worker","fail","Authenticated worker identity is absent.",[]));
                     // A missing or mismatched registration is recorded instead of thrown, so later
@@ -84,17 +84,17 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                     await _session.PrepareAsync(life.Token);
                     if(!wasConnected)
                     {await CheckNormalPath("normal-before",false);
-                    // prepared records that this call holds _gate, so the finally block releases
+                    // holdsGate records that this call holds _gate, so the finally block releases
                     // it exactly once.
-                    await _gate.WaitAsync(life.Token);prepared=true;
+                    await _gate.WaitAsync(life.Token);holdsGate=true;
                     // Checked again after the gate is taken, because another connection or sign-in
                     // may have happened while waiting.
-                    if(_session.HasSession||signedInAtStart!=_email)throw new IOException("Session changed before temporary check.");
+                    if(_session.HasSession||emailAtStart!=_email)throw new IOException("Session changed before temporary check.");
                     // The response supplies the lease id, location and tunnel settings. The
                     // outbound tag is "srv-" plus the location id, and both the tag and a label
                     // are registered for the report's Paths. Once capture is true, finally always
                     // disconnects and deletes this lease.
-                    var request=await Api("diagnostics/connection",HttpMethod.Post,new JsonObject(),life.Token);createdLease=request["connection"]!["id"]!.ToString();capture=true;leaseLabels[createdLease]=WindowsDiagnosticEnvironment.Safe(ServerLabel(request["location"]!.AsObject(),null))+" · Temporary check";var configuration=request["configuration"]!;var temporaryOutbound="srv-"+request["location"]!["id"]!.ToString();leaseTags[temporaryOutbound]=createdLease;var temporaryNode=new TunnelOutbound(temporaryOutbound,configuration["host"]!.ToString(),configuration["port"]!.GetValue<int>(),configuration["method"]!.ToString(),configuration["password"]!.ToString());ConnectionsPolicy policy=new()
+                    var created=await Api("diagnostics/connection",HttpMethod.Post,new JsonObject(),life.Token);createdLease=created["connection"]!["id"]!.ToString();capture=true;leaseLabels[createdLease]=WindowsDiagnosticEnvironment.Safe(ServerLabel(created["location"]!.AsObject(),null))+" · Temporary check";var configuration=created["configuration"]!;var temporaryOutbound="srv-"+created["location"]!["id"]!.ToString();leaseTags[temporaryOutbound]=createdLease;var temporaryNode=new TunnelOutbound(temporaryOutbound,configuration["host"]!.ToString(),configuration["port"]!.GetValue<int>(),configuration["method"]!.ToString(),configuration["password"]!.ToString());ConnectionsPolicy policy=new()
                     {Outbounds=new List<TunnelOutbound>{temporaryNode},Apps=new List<TunnelApp>{new("diagnostic","normal",new AppRoutingRules(new[]{"SyvoLio.Diagnostic.Unused.exe"}))}};
                     var diagnosticRequest=new TunStartRequest(policy,null,null,_referenceIp,null,DiagnosticOnly:true);
                     // Plain TCP to the node before any capture, so an unreachable node shows up
@@ -104,8 +104,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                     // May bring up a Windows permission prompt. Cancelling it ends in the
                     // permission-needed row.
                     await _session.PrepareCaptureAsync(diagnosticRequest,life.Token);
-                    var lease=await Api("connections/"+createdLease,cancellation:life.Token);
-                    var leaseObject=lease["connection"]!;
+                    var leaseObject=(await Api("connections/"+createdLease,cancellation:life.Token))["connection"]!;
                     // The lease is read again after the possibly long preparation. If it is no
                     // longer active, the check stops.
                     if(leaseObject["state"]!.ToString()!="active")throw new IOException("Diagnostic lease ended.");
@@ -133,7 +132,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                     // directly. Rows still running at the end become skipped.
                     var liveLeases=wasConnected?_liveApps.Values.DistinctBy(a=>a.LeaseId).ToArray():[];
                     await Task.WhenAll(liveLeases.Select(async app=>{
-                        CheckResult(new DiagnosticCheck("tunnel-"+app.LeaseId,DiagnosticLabels.ServerName(_locationProvider==null?"Current location":DiagnosticLabels.Safe(_locationProvider(null))),"running","Temporarily refreshing tunnel and app routing…",[]));
+                        CheckResult(new DiagnosticCheck("tunnel-"+app.LeaseId,DiagnosticLabels.ServerName(LiveLocationLabel==null?"Current location":DiagnosticLabels.Safe(LiveLocationLabel(null))),"running","Temporarily refreshing tunnel and app routing…",[]));
                         await run.DirectNodeAsync(app);}));
                     await CheckNormalPath("normal-helper",false);
                     // Each lease's tunnel row is settled from that lease's own worker rows
@@ -153,8 +152,8 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                     // The fresh reading is added when no earlier bad capture row exists, or when
                     // it is bad itself. An early bad row is therefore never followed by a later
                     // passing one.
-                    var capturePresent=_diagnosticChecks.Any(c=>c.Id=="capture-health"&&c.State is "fail" or "warning");
-                    if(!capturePresent||recentCapture.State is "fail" or "warning")CheckResult(recentCapture);
+                    var earlierBadCapture=_diagnosticChecks.Any(c=>c.Id=="capture-health"&&c.State is "fail" or "warning");
+                    if(!earlierBadCapture||recentCapture.State is "fail" or "warning")CheckResult(recentCapture);
                 }
                 await Task.WhenAll(environmentTask,clockTask);
             }
@@ -167,7 +166,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             // Failures are ignored so that cleanup always goes ahead.
             try{await Task.WhenAll(environmentTask,clockTask,networkChecks);}catch{}
             // Diagnose while the signed-in worker still exists.
-            if(!Banned&&signedInAtStart==_email&&_session.Snapshot.WorkerPid!=null&&(connected||wasConnected)){
+            if(!Banned&&emailAtStart==_email&&_session.Snapshot.WorkerPid!=null&&(connected||wasConnected)){
                 // Reuses results from the try. Otherwise it fetches them here, which covers checks
                 // that threw before the firewall step.
                 block=block??await _session.DiagnoseBlockAsync();
@@ -179,11 +178,11 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
             try{using var cancel=new CancellationTokenSource(3000);await _session.DiagnosticAsync("cancel",cancel.Token);}catch{}
                 // Normal traffic counts as broken when all four TCP rows failed or any
                 // normal-helper row failed.
-                bool alternatePath=new[]{"normal-reference","normal-reference-secondary","physical-reference","physical-secondary"}.All(id=>_diagnosticChecks.Any(c=>c.Id==id&&c.State=="fail"))||_diagnosticChecks.Any(c=>c.Id=="normal-helper"&&c.State=="fail");
+                bool normalPathBroken=new[]{"normal-reference","normal-reference-secondary","physical-reference","physical-secondary"}.All(id=>_diagnosticChecks.Any(c=>c.Id==id&&c.State=="fail"))||_diagnosticChecks.Any(c=>c.Id=="normal-helper"&&c.State=="fail");
             // Routing is turned off only when this check or an earlier session had it on. The gate
             // is taken here if it is not already held.
-            if((wasConnected||capture)&&alternatePath)
-            {if(!prepared){await _gate.WaitAsync();prepared=true;}
+            if((wasConnected||capture)&&normalPathBroken)
+            {if(!holdsGate){await _gate.WaitAsync();holdsGate=true;}
                 await _session.DisconnectAsync();
                 turnedOff=true;
                 if(wasConnected)
@@ -204,13 +203,13 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 try{using var cancel=new CancellationTokenSource(6000);var job=await _session.DiagnosticAsync("start",cancel.Token);while(job?.State=="running"){await Task.Delay(250,cancel.Token);job=await _session.DiagnosticAsync("poll",cancel.Token);}var normal=job?.Leases.FirstOrDefault(l=>l.OutboundTag=="normal")?.Checks.FirstOrDefault(c=>c.Id=="normal-helper");if(normal!=null)CheckResult(normal with{Id="normal-after"});}catch{}
                 // The lease is deleted only while the same account is signed in. Failures are
                 // ignored after 3 seconds.
-                if(createdLease!=null&&_token!=null&&signedInAtStart==_email)
+                if(createdLease!=null&&_token!=null&&emailAtStart==_email)
                 {try{using var cancel=new CancellationTokenSource(3000);await Api("connections/"+createdLease,HttpMethod.Delete,cancellation:cancel.Token);}catch{}}
             }
             // Released after both disconnects, so no other connect can begin while routing is
             // being torn down.
-            if(prepared)_gate.Release();
-            if(!Banned&&signedInAtStart==_email&&sessionAtStart==_token)
+            if(holdsGate)_gate.Release();
+            if(!Banned&&emailAtStart==_email&&tokenAtStart==_token)
             {
                 // Appends at most nine connection warning rows and the API log summary.
                 _diagnosticChecks=_diagnosticChecks.Concat(ConnectionWarningChecks().Take(9)).Append(_apiLog.Summary()).ToArray();
@@ -225,7 +224,7 @@ internal sealed partial class SyvoLioClient : IAsyncDisposable
                 // during the check does not move it.
                 var result=ActiveDiagnostics.Result(_diagnosticChecks,verdict,turnedOff,requestedAt.Add(diagnosticTimer.Elapsed).ToUnixTimeSeconds());
                 // One path per distinct lease id, each judged on its own lease's checks plus the
-                // shared ones (ResultPaths in SyvoLioClient.7.cs).
+                // shared ones (ResultPaths in SyvoLioClient.DiagnosticRun.cs).
                 run.connected=connected;run.clock=clock;run.turnedOff=turnedOff;
                 result=result with{Paths=leaseTags.Values
                  .Distinct().Select(new ResultPaths{result=result,run=run}.Path).ToArray()};

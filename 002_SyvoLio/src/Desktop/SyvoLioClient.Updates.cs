@@ -4,7 +4,7 @@
  * also lead into CheckUpdatesCore, and every check passes through _updateCheckGate one at a time.
  * CheckUpdatesCore sets the checking flag and a completion source, rejects versions below the
  * highest one stored in preferences, and raises Changed so that UpdateState is read again.
- * FallbackConnectionApp merges live, fallback, lease, counter and error state for each app, and
+ * ConnectionAppState merges live, fallback, lease, counter and error state for each app, and
  * DiagnosticConnect opens a TCP connection that can be pinned to the physical adapter.
  */
 using System.IO;
@@ -145,31 +145,31 @@ internal sealed partial class SyvoLioClient:IAsyncDisposable{
  bool ReconnectReady(string id)=>!_fallbackApps.ContainsKey(id)||!Preferences.ConnectionApps.Any(a=>a.GameId==id&&a.Enabled);
  sealed class WorkerPolicyException(Exception error):IOException
   ("The remaining routing policy could not be applied.",error);
- object FallbackConnectionApp(ConnectionAppPreference a){
+ object ConnectionAppState(ConnectionAppPreference a){
 	  // Disabled apps never show live or fallback data.
 	  var live=a.Enabled?_liveApps.GetValueOrDefault(a.GameId!):null;
 	  var fallback=a.Enabled?_fallbackApps.GetValueOrDefault(a.GameId!):null;
 	  // This is true when no snapshot entry for the app reports Captured as true, including when
 	  // Apps is null.
-	  var traffic=_session.Snapshot.Apps?.FirstOrDefault(c=>c.GameId==a.GameId)?.Captured!=true;
+	  var uncaptured=_session.Snapshot.Apps?.FirstOrDefault(c=>c.GameId==a.GameId)?.Captured!=true;
 	  var counters=_appTraffic.GetValueOrDefault(a.GameId!);
 	  var game=_games.FirstOrDefault(g=>g["id"]!.ToString()==a.GameId);
 	  return new{
 	   id=a.GameId,
 	   name=live?.Name??fallback?.Name??game?["name"]?.ToString()??"Unavailable app",
-	   enabled=a.Enabled,active=Connected&&live is not null&&!traffic,
+	   enabled=a.Enabled,active=Connected&&live is not null&&!uncaptured,
 	   state=live is null?"stopped":_session.Snapshot.State.ToString().ToLowerInvariant(),
 	   reconnectable=a.Enabled&&_reconnectApps.Contains(a.GameId!)&&ReconnectPermitted,
 	   canReconnect=fallback is not null||
-	    (live is not null&&(traffic||!Connected)),
+	    (live is not null&&(uncaptured||!Connected)),
 		   reason=_appErrors.GetValueOrDefault(a.GameId!)??
-		    (live is not null&&(traffic||!Connected)?_session.Snapshot.Detail:null),
+		    (live is not null&&(uncaptured||!Connected)?_session.Snapshot.Detail:null),
 		   location=live?.Location??fallback?.Location,traffic=_serverWaiting?_serverWaitMessage:
 		    a.Enabled&&live is not null&&_leases.GetValueOrDefault(live.LeaseId)?.Failures>0?ServerBusyMessage:null,
 	   hardwareBlocked=
 	    _appErrors.GetValueOrDefault(a.GameId!)?.Contains("Update required",StringComparison.Ordinal)==true,
 		   clockBlocked=live is not null&&ClockGuard.Blocked(_clock.Evidence),
-		   silentFailure=live is not null&&_silentTunnels.TryGetValue(a.GameId!,out var p)&&p.Item2.Alert,
+		   silentFailure=live is not null&&_silentTunnels.TryGetValue(a.GameId!,out var silent)&&silent.Tunnel.Alert,
    latency=GameLatencyState(live),
    leaseId=live?.LeaseId,serverId=live?.ServerId??fallback?.ServerId,
 	   uploadBytes=a.Enabled?counters.Upload:0,downloadBytes=a.Enabled?counters.Download:0,
@@ -180,7 +180,7 @@ internal sealed partial class SyvoLioClient:IAsyncDisposable{
 	 /// <summary>
 	 /// True only when the report's owner equals the current _email.
 	 /// </summary>
-	 bool LeaseReady(QueuedSupportReport q)=>q.Owner==_email;
+	 bool OwnedBySignedInAccount(QueuedSupportReport q)=>q.Owner==_email;
 	 const SocketOptionName UnicastInterface=(SocketOptionName)31;
 	 async Task DiagnosticConnect(string id,string title,string ip,int port,
 	  bool physical=false)=>await CheckNetwork(id,title,async ct=>{

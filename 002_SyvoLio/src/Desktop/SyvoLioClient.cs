@@ -103,7 +103,7 @@ internal sealed partial class SyvoLioClient:IAsyncDisposable
     /// </summary>
     public async Task RunTroubleshoot()
     {
-        // RunDiagnosticAsync (SyvoLioClient.11.cs) sets and clears the running flag itself and
+        // RunDiagnosticAsync (SyvoLioClient.Troubleshoot.cs) sets and clears the running flag itself and
         // takes _gate only for its temporary connection, so it does not run inside Guard.
         try{await RunDiagnosticAsync();}
         catch(AccountBannedException){_troubleshootReport=null;}

@@ -1,5 +1,5 @@
 /*
- * The main window's side of the three VM test modes (Program.2.cs): the mode runs instead of the
+ * The main window's side of the three VM test modes (Program.cs): the mode runs instead of the
  * normal start, so neither the page nor the window's own client starts. TestModes does the work on
  * the thread pool with a client from SyvoLioClient.ForVerification on the output folder; the window
  * stays hidden, and the form closes when the mode is done, with TestExitCode set to its exit code.

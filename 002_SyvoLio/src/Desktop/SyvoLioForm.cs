@@ -5,8 +5,8 @@
  * is drawn by the page: WM_NCHITTEST answers through WindowFrameGeometry in the resize band the
  * form keeps around the page, and the page's title bar asks to be dragged. Closing hides the window
  * in the tray, whose menu opens it again or exits; exit and a started update installer leave
- * through the client's DisposeAsync. The three VM test modes (Program.2.cs) run from
- * SyvoLioForm.2.cs instead of the normal start.
+ * through the client's DisposeAsync. The three VM test modes (Program.cs) run from
+ * SyvoLioForm.TestModes.cs instead of the normal start.
  */
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;

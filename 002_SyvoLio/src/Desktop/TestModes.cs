@@ -1,5 +1,5 @@
 /*
- * The three VM test modes (Program.2.cs) without the window, which starts them (SyvoLioForm.2.cs)
+ * The three VM test modes (Program.cs) without the window, which starts them (SyvoLioForm.TestModes.cs)
  * with a client from SyvoLioClient.ForVerification: the output folder is also that client's
  * preferences folder, so its saved sign-in (session.dat, from an earlier sign-in with "remember me")
  * and its saved route settings are read from there. Each mode first restores the saved sign-in.

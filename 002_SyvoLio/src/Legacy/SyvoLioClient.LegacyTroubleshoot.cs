@@ -1,13 +1,13 @@
 /*
  * OUT OF THE BUILD (SyvoLio.csproj compiles src/Desktop only). The older troubleshooter, moved here
- * whole and unchanged from src/Desktop/SyvoLioClient.5.cs: RunLegacyTroubleshoot and the tunnel
+ * whole and unchanged from src/Desktop/SyvoLioClient.Checks.cs: RunLegacyTroubleshoot and the tunnel
  * window it alone used (ReadTunnelWindow). No job reaches them: RunTroubleshoot runs the current
- * engine, RunDiagnosticAsync (SyvoLioClient.11.cs). They need more than small mends to compile:
+ * engine, RunDiagnosticAsync (SyvoLioClient.Troubleshoot.cs). They need more than small mends to compile:
  * TunnelEvidence has no RateBefore/RateAfter/AppBaselinePairs/NodePairs/RateVerdict and there is no
  * RateVerdict type (both would belong to SyvoLio.Core), LiveConnectionApp has no ServerName, and
  * ReadEnvironment, PhysicalChecks, SafeBlockDiagnosis, SafeCoreLog, LeaseEvidence, ReportArrived,
- * ApiKey and ReadError exist nowhere (GAPS.md joins ReadEnvironment to CheckWindowsEnvironmentAsync
- * and PhysicalChecks to RunDiagnosticChecks).
+ * ApiKey and ReadError exist nowhere (the nearest current helpers are CheckWindowsEnvironmentAsync
+ * for ReadEnvironment and RunDiagnosticChecks for PhysicalChecks).
  */
 using System.Diagnostics;
 using System.IO;
