@@ -26,7 +26,7 @@
 #   SYVOLIO_NO_PUBLISH=1   skip the publish and install steps (use what is installed)
 #   SYVOLIO_NO_DESKTOP=1   set everything up but do not start SyvoLio.exe
 #   SYVOLIO_DESKTOP_DIR / SYVOLIO_WORKER_DIR   an already published win-x64 folder to install
-#                          instead of publishing 002 / 003 (a placeholder, or a build from elsewhere)
+#                          instead of publishing the desktop / the worker (a placeholder, or a build from elsewhere)
 set -euo pipefail
 
 # ---------------------------------------------------------------------------------------------
@@ -188,7 +188,7 @@ publish() {   # publish NAME PROJECT [extra dotnet arguments...]
 
 step_publish() {
   say "b. publish (win-x64, self-contained, $CONFIG)"
-  publish desktop 002_SyvoLio/SyvoLio.csproj -p:WebView2Stub=true
+  publish desktop SyvoLio/SyvoLio.csproj -p:WebView2Stub=true
   publish worker 003_SyvoLioNetworking/SyvoLio.Networking.csproj
   publish sing-box stubs/sing-box/sing-box.csproj
   rm -rf "${OUT:?}/nfapi"
