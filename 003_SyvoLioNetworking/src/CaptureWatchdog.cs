@@ -64,11 +64,11 @@ internal sealed class CaptureWatchdog : IDisposable
         // Expects the mode flag, owner pid, owner start ticks and heartbeat file name; the pattern
         // stops the name from pointing outside the state directory.
         if (args.Length != 4 || !int.TryParse(args[1], out int pid) ||
-            !long.TryParse(args[2], out long owner) ||
+            !long.TryParse(args[2], out long ownerStartTicks) ||
             !Regex.IsMatch(args[3], "^watch-[0-9a-f]{32}\\.txt$")) throw new ArgumentException("Invalid capture watchdog.");
 
         using Process worker = Process.GetProcessById(pid);
-        if (worker.StartTime.ToUniversalTime().Ticks != owner ||
+        if (worker.StartTime.ToUniversalTime().Ticks != ownerStartTicks ||
             worker.MainModule?.FileName != TunRuntime.WorkerPath) throw new IOException("Unexpected capture owner.");
         string path = Path.Combine(TunRuntime.StatePath, args[3]);
         TunRuntime.RequireProtectedPath(path);

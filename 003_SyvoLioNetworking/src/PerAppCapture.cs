@@ -109,7 +109,7 @@ internal sealed class PerAppCapture : IDisposable
     /// TCP and UDP delivered downstream data. The counter stays in _counters until a later
     /// AddDiagnostic prunes it.
     /// </summary>
-    internal (AppTraffic? Exit, bool BothSeen) RemoveDiagnostic(int pid)
+    internal (AppTraffic? Traffic, bool BothSeen) RemoveDiagnostic(int pid)
     {
         lock (_ruleLock)
         {
@@ -387,8 +387,8 @@ internal sealed class PerAppCapture : IDisposable
     {
         try
         {
-            var remote = Sockaddr(Copy(info + 11, 28)).Port;
-            if (_pending.TryGetValue(remote, out var pending) && pending.Id == id) _pending.TryRemove(remote, out _);
+            var localPort = Sockaddr(Copy(info + 11, 28)).Port;
+            if (_pending.TryGetValue(localPort, out var pending) && pending.Id == id) _pending.TryRemove(localPort, out _);
         }
         catch { }
     }

@@ -16,7 +16,7 @@ namespace SyvoLio.Networking;
 
 internal static class PhysicalIcmp
 {
-    private const SocketOptionName UnicastInterface = (SocketOptionName)31;
+    internal const SocketOptionName UnicastInterface = (SocketOptionName)31;
 
     public static async Task<ProbeResult> Probe(int index, IPAddress source, IPAddress target, CancellationToken token)
     {

@@ -34,8 +34,8 @@ static partial class Program
     /// swallowed, so logging cannot stop the caller over a locked or protected file.
     /// </summary>
     static void Log(string text) {
-        try { var path = Path.Combine(TunRuntime.StatePath, "worker.log"); var stamp = DateTimeOffset.UtcNow; DiagnosticLogs.Append(path, $"{stamp:O} {text}{Environment.NewLine}", 1_048_576); }
-        catch (Exception rotationFailure) when (rotationFailure is IOException or UnauthorizedAccessException) { }
+        try { var path = Path.Combine(TunRuntime.StatePath, "worker.log"); DiagnosticLogs.Append(path, $"{DateTimeOffset.UtcNow:O} {text}{Environment.NewLine}", DiagnosticLogs.WorkerLogLimit); }
+        catch (Exception logFailure) when (logFailure is IOException or UnauthorizedAccessException) { }
     }
 
     static async Task<int> Main(string[] args)
@@ -57,7 +57,7 @@ static partial class Program
                 Console.WriteLine(JsonSerializer.Serialize(new
                 {
                     Guard = LegacyEgressCleanup.InspectLayout(),
-                    Job = (object)OwnedProcessJob.InspectCreationLayout()
+                    Job = OwnedProcessJob.InspectCreationLayout()
                 }));
                 return 0;
             }
@@ -320,13 +320,13 @@ static partial class Program
                         if (_core is null || _core.HasExited) throw new IOException("Capture dependency interrupted: core exited" + (_core is { HasExited: true } ? " code=" + _core.ExitCode : "") + ".");
                         if (Volatile.Read(ref _failed) != 0) throw new IOException("Capture dependency interrupted: capture relay failed.");
                         if (heartbeatAge > 4000) throw new IOException("Capture dependency interrupted: desktop heartbeat " + heartbeatAge + " ms old.");
-                        var withdrawStart = Environment.TickCount64;
+                        var lockStart = Environment.TickCount64;
                         // Runs under _healthLock, so Update cannot swap _request while grants are
                         // being read.
                         lock (_healthLock)
                         {
-                            var withdrawWait = Environment.TickCount64;
-                            if (withdrawWait - withdrawStart > 500) SuperviseStall("health-lock-wait", withdrawWait - withdrawStart);
+                            var withdrawStart = Environment.TickCount64;
+                            if (withdrawStart - lockStart > 500) SuperviseStall("health-lock-wait", withdrawStart - lockStart);
                             // A lapsed grant withdraws its capture until the desktop confirms it again.
                             foreach (var endpoint in _endpoints)
                             {
@@ -348,7 +348,7 @@ static partial class Program
                                     }
                                 }
                             }
-                            if (Environment.TickCount64 - withdrawWait > 500) SuperviseStall("withdraw", Environment.TickCount64 - withdrawWait);
+                            if (Environment.TickCount64 - withdrawStart > 500) SuperviseStall("withdraw", Environment.TickCount64 - withdrawStart);
                         }
                         var pulseStart = Environment.TickCount64;
                         _watchdog?.Pulse();
@@ -381,11 +381,11 @@ static partial class Program
                     }
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-                catch (Exception communicationFailure)
+                catch (Exception dependencyFailure)
                 {
                     // Carriage returns and line feeds are replaced so the message stays on one log
                     // line.
-                    Log($"capture-withdrawn {communicationFailure.GetType().Name} {communicationFailure.HResult} reason={communicationFailure.Message.Replace('\r', ' ').Replace('\n', ' ')} {communicationFailure.StackTrace}");
+                    Log($"capture-withdrawn {dependencyFailure.GetType().Name} {dependencyFailure.HResult} reason={dependencyFailure.Message.Replace('\r', ' ').Replace('\n', ' ')} {dependencyFailure.StackTrace}");
                     _detail = "Capture stopped. Using your normal connection.";
                     BeginCaptureCleanup();
                     _capture?.Dispose();
@@ -557,15 +557,15 @@ static partial class Program
             return "restart";
         }
         /// <summary>
-        /// Every reply carries the same leading 7. States are checked in order: disconnected,
-        /// prepared, faulted, active. The faulted branch calls Stop, so a capture the supervisor
-        /// withdrew is fully torn down by the next status poll.
+        /// Every reply carries the same leading TunWorkerClient.Version. States are checked in
+        /// order: disconnected, prepared, faulted, active. The faulted branch calls Stop, so a
+        /// capture the supervisor withdrew is fully torn down by the next status poll.
         /// </summary>
         public Task<TunReply> Status(string id, CancellationToken token)
         {
-            if (_request is null && !_started) return Task.FromResult(new TunReply(7, id, "disconnected", "Networking ready. Using your normal connection."));
-            if (_prepared && _core is { HasExited: false }) return Task.FromResult(new TunReply(7, id, "prepared", "Tunnel prepared; capture is off pending fresh lease confirmation."));
-            if (_core is not { HasExited: false } || !_started) { Stop(); return Task.FromResult(new TunReply(7, id, "faulted", "Using your normal connection. Capture stopped.")); }
+            if (_request is null && !_started) return Task.FromResult(new TunReply(TunWorkerClient.Version, id, "disconnected", "Networking ready. Using your normal connection."));
+            if (_prepared && _core is { HasExited: false }) return Task.FromResult(new TunReply(TunWorkerClient.Version, id, "prepared", "Tunnel prepared; capture is off pending fresh lease confirmation."));
+            if (_core is not { HasExited: false } || !_started) { Stop(); return Task.FromResult(new TunReply(TunWorkerClient.Version, id, "faulted", "Using your normal connection. Capture stopped.")); }
             lock (_healthLock)
             {
                 // Adds traffic banked from earlier capture instances, so per-game counters keep
@@ -578,7 +578,7 @@ static partial class Program
                 // comes first, then any withdrawn endpoint health, then the stored _detail.
                 var detail = _endpoints.Any(e => _request?.Policy.Apps.Any(a => a.OutboundTag == e.OutboundTag) == true && !Granted(e.OutboundTag)) ? "Lease status expired or unconfirmed. Using your normal connection."
                     : health.Any(h => h.Withdrawn) ? "Tunnel interrupted. Affected apps are using your normal connection; retrying…" : _detail;
-                return Task.FromResult(new TunReply(7, id, "active", detail, _core.Id,
+                return Task.FromResult(new TunReply(TunWorkerClient.Version, id, "active", detail, _core.Id,
                     null, null, applications, null, null, null, _capture?.Counters(), health, null));
             }
         }
@@ -620,13 +620,13 @@ static partial class Program
                 {
                     using var bounded = CancellationTokenSource.CreateLinkedTokenSource(token); bounded.CancelAfter(2000);
                     using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    // The socket is bound to the physical source address and has option 31 set to
-                    // the interface index in network byte order; the value read back from option
-                    // 31 is turned back into host order and reported with the result.
+                    // The socket is bound to the physical source address and has UnicastInterface set to
+                    // the interface index in network byte order; the value read back from it is
+                    // turned back into host order and reported with the result.
                     socket.Bind(new IPEndPoint(source, 0));
-                    socket.SetSocketOption(SocketOptionLevel.IP, (SocketOptionName)31, IPAddress.HostToNetworkOrder(index));
+                    socket.SetSocketOption(SocketOptionLevel.IP, PhysicalIcmp.UnicastInterface, IPAddress.HostToNetworkOrder(index));
                     var watch = Stopwatch.StartNew(); await socket.ConnectAsync(new IPEndPoint(address, endpoint.Port), bounded.Token);
-                    result = new(true, watch.Elapsed.TotalMilliseconds, "Physical TCP connect.", IPAddress.NetworkToHostOrder((int)socket.GetSocketOption(SocketOptionLevel.IP, (SocketOptionName)31)!));
+                    result = new(true, watch.Elapsed.TotalMilliseconds, "Physical TCP connect.", IPAddress.NetworkToHostOrder((int)socket.GetSocketOption(SocketOptionLevel.IP, PhysicalIcmp.UnicastInterface)!));
                 }
             }
             catch (Exception failure) when (failure is SocketException or OperationCanceledException or IOException or ObjectDisposedException) { result = new(false, null, "Physical probe unavailable."); }
@@ -743,8 +743,7 @@ static partial class Program
         async Task<DiagnosticCheck[]> RunHelper(PerAppCapture? capture, string? outbound, CancellationToken token)
         {
             if (outbound != null && capture is null) return [new("capture-helper", "App capture", "skipped", "Capture has not been armed; tunnel probes are independent.")];
-            var executable = TunRuntime.WorkerPath;
-            using var process = new Process { StartInfo = new ProcessStartInfo(executable, "--diagnostic-helper") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true } };
+            using var process = new Process { StartInfo = new ProcessStartInfo(TunRuntime.WorkerPath, "--diagnostic-helper") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true } };
             using var containment = new OwnedProcessJob();
             AppTraffic? traffic = null; DiagnosticCheck[] rows = [];
             var registered = false; var both = false; var captured = outbound is not null;
@@ -843,7 +842,7 @@ static partial class Program
                     var resolver = _request?.TunnelDns ?? new TunDnsEndpoint("1.1.1.1", 53);
                     var rows = (await Task.WhenAll(
                         DiagnosticTraffic.Measure("tunnel-tcp", "Tunnel TCP", ct => ExerciseTunnelDns(resolver, (target, c) => SocksRelay.CheckTcp(endpoint, target, c), ct), token),
-                        DiagnosticTraffic.Measure("tunnel-udp", "Tunnel UDP", ct => ExerciseTunnelDns(resolver, (target, c) => SocksRelay.CheckTunnel(endpoint, target, c), ct), token),
+                        DiagnosticTraffic.Measure("tunnel-udp", "Tunnel UDP", ct => ExerciseTunnelDns(resolver, (target, c) => SocksRelay.CheckUdp(endpoint, target, c), ct), token),
                         DiagnosticTraffic.Measure("tunnel-https", "Tunnel HTTPS nonce", ct => DiagnosticTraffic.Https(endpoint, true, ct), token),
                         DiagnosticTraffic.Measure("tunnel-independent", "Tunnel independent HTTPS", ct => DiagnosticTraffic.Https(endpoint, false, ct), token)))
                         .ToArray();
@@ -854,7 +853,7 @@ static partial class Program
                     // when the epoch and grant still match.
                     if (generation != _healthEpoch || !Granted(endpoint.OutboundTag) || !ReferenceEquals(capture, _capture)) rows = [.. rows.Select(r => r with { State = "skipped", Detail = "Session or grant changed during the check." })];
                     results.Add(new(endpoint.OutboundTag, generation, rows)); _diagnostic = job with { Leases = results.ToArray() };
-                    } catch (Exception lease) when (lease is OperationCanceledException or IOException) { results.Add(new(endpoint.OutboundTag, generation, [new("capture-helper", "App capture", "skipped", "Lease untested: deadline, cancellation or confirmation change.")])); }
+                    } catch (Exception leaseFailure) when (leaseFailure is OperationCanceledException or IOException) { results.Add(new(endpoint.OutboundTag, generation, [new("capture-helper", "App capture", "skipped", "Lease untested: deadline, cancellation or confirmation change.")])); }
                     finally { if (entered) slots.Release(); }
                 }));
                 // Any exception other than a per-lease cancellation or IO failure marks the whole
@@ -876,18 +875,18 @@ static partial class Program
         // Either the configured resolver or an independent one must answer through the tunnel.
         static async Task ExerciseTunnelDns(TunDnsEndpoint resolver, Func<TunDnsEndpoint, CancellationToken, Task> probe, CancellationToken ct)
         {
-            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            using var probesLife = CancellationTokenSource.CreateLinkedTokenSource(ct);
             async Task<string?> Try(TunDnsEndpoint target)
             {
-                try { await probe(target, deadline.Token); return null; }
+                try { await probe(target, probesLife.Token); return null; }
                 catch (Exception probeFailure) when (probeFailure is IOException or SocketException or OperationCanceledException)
                 { return target.Address + ": " + (probeFailure is TunnelProbeException failure ? failure.Message : probeFailure is OperationCanceledException ? "timed out" : probeFailure.GetType().Name); }
             }
             var all = new[] { Try(resolver), Try(new(resolver.Address == "8.8.8.8" ? "1.1.1.1" : "8.8.8.8", 53)) };
             var pending = all.ToList();
             // Try returns a message instead of throwing on cancellation, so waiting for both tasks
-            // after cancelling the shared deadline completes without an exception.
-            while (pending.Count > 0) { var finished = await Task.WhenAny(pending); pending.Remove(finished); if (await finished is null) { deadline.Cancel(); await Task.WhenAll(all); return; } }
+            // after cancelling probesLife completes without an exception.
+            while (pending.Count > 0) { var finished = await Task.WhenAny(pending); pending.Remove(finished); if (await finished is null) { probesLife.Cancel(); await Task.WhenAll(all); return; } }
             ct.ThrowIfCancellationRequested();
             var failures = await Task.WhenAll(all); throw new TunnelProbeException(string.Join("; ", failures));
         }

@@ -2,7 +2,7 @@
  * Probes a local SOCKS5 proxy by running a small DNS exchange through it. Open performs the
  * greeting, username/password login and one command request on a single TCP connection, and
  * returns that connection with the bound address. Address and Decode convert endpoints to and from
- * the SOCKS address form. CheckTunnel sends the query as a UDP datagram through the relay, and
+ * the SOCKS address form. CheckUdp sends the query as a UDP datagram through the relay, and
  * CheckTcp sends it length-prefixed over a CONNECT stream. CheckReady runs both checks against two
  * resolvers at once under a shared 4500 ms limit.
  */
@@ -98,7 +98,7 @@ internal static class SocksRelay
             BinaryPrimitives.ReadUInt16BigEndian(bytes.Slice(1 + length, 2)));
     }
 
-    internal static async Task CheckTunnel(
+    internal static async Task CheckUdp(
         SocksEndpoint endpoint, TunDnsEndpoint resolver, CancellationToken token)
     {
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -207,13 +207,13 @@ internal static class SocksRelay
             : new TunDnsEndpoint("8.8.8.8", 53);
         // A resolver passes only if both its UDP and TCP checks succeed. All probes share
         // deadline, so cancelling it stops every one still running.
-        Task Destination(TunDnsEndpoint destination)
+        Task CheckResolver(TunDnsEndpoint destination)
         {
             return Task.WhenAll(
-                CheckTunnel(endpoint, destination, deadline.Token),
+                CheckUdp(endpoint, destination, deadline.Token),
                 CheckTcp(endpoint, destination, deadline.Token));
         }
-        var probes = new[] { Destination(resolver), Destination(fallback) };
+        var probes = new[] { CheckResolver(resolver), CheckResolver(fallback) };
         var remaining = probes.ToList();
         while (remaining.Count > 0)
         {

@@ -130,8 +130,7 @@ public static class WfpBlockDiagnostics
                                 // 0x20 set in the header go on to the app ID check.
                                 if (netEvent.Type != 3 ||
                                     netEvent.EventData == IntPtr.Zero || (netEvent.Header.Flags & 0x00000020) == 0) continue;
-                                var app = netEvent.Header.AppId;
-                                var appBytes = Bytes(app);
+                                var appBytes = Bytes(netEvent.Header.AppId);
                                 if (!expectedApps.Any(expected => BlockDiagnosisNames.MatchesAppId(appBytes, expected)))
                                 {
                                     continue;

@@ -118,11 +118,11 @@ public class WorkerSocksRelayTests
         // tunnel.
         socks.Broken.Add("1.1.1.1");
         Assert.Equal("Unconfirmed TCP tunnel response.", (await Assert.ThrowsAsync<IOException>(() => SocksRelay.CheckTcp(endpoint, Resolver, deadline.Token))).Message);
-        Assert.Equal("SOCKS UDP reply did not match the DNS transaction.", (await Assert.ThrowsAsync<TunnelProbeException>(() => SocksRelay.CheckTunnel(endpoint, Resolver, deadline.Token))).Message);
+        Assert.Equal("SOCKS UDP reply did not match the DNS transaction.", (await Assert.ThrowsAsync<TunnelProbeException>(() => SocksRelay.CheckUdp(endpoint, Resolver, deadline.Token))).Message);
         await SocksRelay.CheckReady(endpoint, Resolver, deadline.Token);
 
         socks.Broken.Clear();
         socks.UdpSource = new IPEndPoint(IPAddress.Parse("9.9.9.9"), 53);
-        Assert.Equal("SOCKS UDP reply source did not match the resolver.", (await Assert.ThrowsAsync<TunnelProbeException>(() => SocksRelay.CheckTunnel(endpoint, Resolver, deadline.Token))).Message);
+        Assert.Equal("SOCKS UDP reply source did not match the resolver.", (await Assert.ThrowsAsync<TunnelProbeException>(() => SocksRelay.CheckUdp(endpoint, Resolver, deadline.Token))).Message);
     }
 }
