@@ -189,7 +189,7 @@ publish() {   # publish NAME PROJECT [extra dotnet arguments...]
 step_publish() {
   say "b. publish (win-x64, self-contained, $CONFIG)"
   publish desktop SyvoLio/SyvoLio.csproj -p:WebView2Stub=true
-  publish worker 003_SyvoLioNetworking/SyvoLio.Networking.csproj
+  publish worker SyvoLio.Networking/SyvoLio.Networking.csproj
   publish sing-box stubs/sing-box/sing-box.csproj
   rm -rf "${OUT:?}/nfapi"
   if [ -f "$REPO/stubs/nfapi/build.sh" ] && bash "$REPO/stubs/nfapi/build.sh" "$OUT/nfapi" >"$RUN/publish-nfapi.log" 2>&1; then

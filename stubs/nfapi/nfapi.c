@@ -1,6 +1,6 @@
 /*
  * STAND-IN for nfapi.dll, the user-mode library of the NetFilter driver, used only so the SyvoLio
- * networking worker (003_SyvoLioNetworking/src/NetFilterApi.cs, PerAppCapture.cs) can load it and
+ * networking worker (SyvoLio.Networking/src/NetFilterApi.cs, PerAppCapture.cs) can load it and
  * run where the kernel driver does not exist (Windows builds under Wine). It is NOT the real
  * library: it opens no device and raises no event, so no traffic is ever captured.
  *
