@@ -88,12 +88,12 @@ public static class LegacyEgressCleanup
         {
             // Holds the most recent failing status other than not-found, so deletion goes on
             // across all twelve keys instead of stopping at the first failure.
-            uint firstError = 0;
+            uint deleteError = 0;
             for (var i = 0; i < RuleCount; i++)
             {
                 var key = Key(i);
                 var status = FwpmFilterDeleteByKey0(engine, ref key);
-                if (status != 0 && status != FilterNotFound) firstError = status;
+                if (status != 0 && status != FilterNotFound) deleteError = status;
             }
             // Runs after the filter loop, so the sublayer and provider are deleted once the
             // filters in them are gone, and their statuses are ignored. The static readonly Guids
@@ -102,7 +102,7 @@ public static class LegacyEgressCleanup
             var provider = Provider; FwpmProviderDeleteByKey0(engine, ref provider);
             // Throws only after the sublayer and provider deletions have been attempted, so a
             // failed filter deletion does not skip them.
-            Check(firstError, "remove legacy filters");
+            Check(deleteError, "remove legacy filters");
         }
         finally { FwpmEngineClose0(engine); }
     }
