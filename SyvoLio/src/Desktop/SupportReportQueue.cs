@@ -54,7 +54,7 @@ internal sealed class SupportReportQueue(string directory) {
         lock (_sync) {
             // The size check runs before any disk access. Read re-enters the same lock, which is
             // allowed because the lock is reentrant.
-            if (JsonSerializer.SerializeToUtf8Bytes(report, Json).Length > 64 * 1024) throw new IOException("Report too large to send. Copy it instead.");
+            if (JsonSerializer.SerializeToUtf8Bytes(report, Json).Length > DiagnosticReports.MaximumBytes) throw new IOException("Report too large to send. Copy it instead.");
             var items = Read();
             // The duplicate check comes before the count check, so re-adding a queued report by
             // the same owner succeeds even when the queue is full.
