@@ -130,10 +130,10 @@ public static class ActiveDiagnostics
 
         // Collects every failed UDP check, base or suffixed. The set is then split by whether the
         // matching TCP check passed.
-        var udpUnavailable = checks.Where(c => c.State == "fail" && (c.Id == "tunnel-udp" || c.Id.StartsWith("tunnel-udp:", StringComparison.Ordinal))).ToArray();
+        var failedUdp = checks.Where(c => c.State == "fail" && (c.Id == "tunnel-udp" || c.Id.StartsWith("tunnel-udp:", StringComparison.Ordinal))).ToArray();
         // A UDP failure whose matching TCP check passed points at UDP alone. For example,
         // tunnel-udp:eu fails while tunnel-tcp:eu passes.
-        Add(udpUnavailable.Any(UdpCaptureUnavailable), "tunnel-udp-failed", "Tunnel UDP check failed",
+        Add(failedUdp.Any(TcpCounterpartPassed), "tunnel-udp-failed", "Tunnel UDP check failed",
             "TCP works, but UDP replies didn't return; try another location or send a report.");
 
         // Firewall/VPN suspicion only when the node is proven reachable and a tunnel check failed.
@@ -142,7 +142,7 @@ public static class ActiveDiagnostics
         // failure without a passing independent tunnel check. node-port must pass, and any more
         // specific local finding added earlier suppresses this one.
         Add(
-            (Has("tunnel-tcp", "fail") || udpUnavailable.Any(c => !UdpCaptureUnavailable(c)) ||
+            (Has("tunnel-tcp", "fail") || failedUdp.Any(c => !TcpCounterpartPassed(c)) ||
                 (Has("tunnel-https", "fail") && !Has("tunnel-independent", "pass"))) &&
             Has("node-port", "pass") && !localFilteringIsMoreSpecific,
             "possible-filtering", "Tunnel check failed",
@@ -204,7 +204,7 @@ public static class ActiveDiagnostics
             all.Any(t => t.Id == "tunnel-tcp" + c.Id["capture-helper".Length..] && t.State == "pass") &&
             all.Any(t => t.Id == "tunnel-udp" + c.Id["capture-helper".Length..] && t.State == "pass");
         // Uses the same suffix pairing as above, mapping tunnel-udp to tunnel-tcp.
-        bool UdpCaptureUnavailable(DiagnosticCheck udp) =>
+        bool TcpCounterpartPassed(DiagnosticCheck udp) =>
             checks.Any(c => c.Id == "tunnel-tcp" + udp.Id["tunnel-udp".Length..] && c.State == "pass");
     }
 
@@ -234,15 +234,15 @@ public static class ActiveDiagnostics
         }
 
         // Matches by id only; callers add the state test.
-        bool LocalFailed(DiagnosticCheck c) => local.Any(id => c.Id == id || c.Id.StartsWith(id + ":"));
+        bool IsLocal(DiagnosticCheck c) => local.Any(id => c.Id == id || c.Id.StartsWith(id + ":"));
 
         var pc = Component("pc", "PC", ["capture-helper", "clock"]);
         // A failure outranks a warning. Either one replaces the evidence with all local check ids,
         // whatever their state.
-        if (checks.Any(c => LocalFailed(c) && c.State == "fail"))
-            pc = pc with { State = "fail", Detail = "App needs attention", EvidenceIds = checks.Where(LocalFailed).Select(c => c.Id).ToArray() };
-        else if (checks.Any(c => LocalFailed(c) && c.State == "warning"))
-            pc = pc with { State = "unavailable", Detail = "App needs attention", EvidenceIds = checks.Where(LocalFailed).Select(c => c.Id).ToArray() };
+        if (checks.Any(c => IsLocal(c) && c.State == "fail"))
+            pc = pc with { State = "fail", Detail = "App needs attention", EvidenceIds = checks.Where(IsLocal).Select(c => c.Id).ToArray() };
+        else if (checks.Any(c => IsLocal(c) && c.State == "warning"))
+            pc = pc with { State = "unavailable", Detail = "App needs attention", EvidenceIds = checks.Where(IsLocal).Select(c => c.Id).ToArray() };
 
         var normal = Component("normal", "Normal apps", ["normal-helper"]);
         // An IPv6 warning sets the normal stage to unavailable and appends normal-ipv6 to its

@@ -77,17 +77,17 @@ public static class CapturePolicy
         return new()
         {
             ["log"] = new JsonObject { ["level"] = "warn", ["timestamp"] = true },
-            ["inbounds"] = new JsonArray(endpoints.Select(e => (JsonNode)new JsonObject
+            ["inbounds"] = new JsonArray(endpoints.Select(e => new JsonObject
             {
                 ["type"]="socks",["tag"]="in-"+e.OutboundTag,["listen"]="127.0.0.1",["listen_port"]=e.Port,
                 ["users"]=new JsonArray(new JsonObject{["username"]=e.Username,["password"]=e.Password})
             }).ToArray()),
-            ["outbounds"]=new JsonArray(policy.Outbounds.Select(o => (JsonNode)new JsonObject
+            ["outbounds"]=new JsonArray(policy.Outbounds.Select(o => new JsonObject
             {
                 ["type"]="shadowsocks",["tag"]=o.Tag,["server"]=o.Host,["server_port"]=o.Port,["method"]=o.Method,["password"]=o.Password,["udp_fragment"]=true
             }).ToArray()),
             ["route"]=new JsonObject { ["default_interface"]=physicalInterface,
-                ["rules"]=new JsonArray(endpoints.Select(e=>(JsonNode)new JsonObject{["inbound"]=new JsonArray((JsonNode)("in-"+e.OutboundTag)),["action"]="route",["outbound"]=e.OutboundTag}).ToArray()),
+                ["rules"]=new JsonArray(endpoints.Select(e=>new JsonObject{["inbound"]=new JsonArray("in-"+e.OutboundTag),["action"]="route",["outbound"]=e.OutboundTag}).ToArray()),
                 ["final"]=policy.Outbounds.FirstOrDefault()?.Tag
             }
         };

@@ -37,10 +37,10 @@ public static class ConnectionWarnings
             string where,check;if(!router){if(!reference||servers<=0){(where,check)=!reference?(servers==1?anchor.Label+" path":"several SyvoLio paths","Try another SyvoLio location."):("the reference path","Compare another reference before changing your connection.");}else{(where,check)=(connection?"the internet connection":"shared paths (router samples unavailable)","Contact your ISP if the spikes continue.");}}else{(where,check)=(targets.Length==lines.Length?"this PC, Wi-Fi or router":"the router path","Try Ethernet, or pause cloud sync and update apps.");}
             // The interval is in seconds, so interval*2500 is 2.5 intervals in ms. At 60 s that is
             // 150000, so the 180000 floor applies.
-            var events=related.SelectMany(p=>p.Events).ToArray();var last=events.Max(e=>e.Start);var first=events.Min(e=>e.Start);var interval=Median(related.Select(p=>p.Interval));var passed=now-last>Math.Max(180000,interval*2500);var peaks=events.Where(e=>e.Peak is not null);double? highest=peaks.Any()?peaks.Max(e=>e.Peak):null;
+            var events=related.SelectMany(p=>p.Events).ToArray();var last=events.Max(e=>e.Start);var first=events.Min(e=>e.Start);var interval=Median(related.Select(p=>p.Interval));var ended=now-last>Math.Max(180000,interval*2500);var peaks=events.Where(e=>e.Peak is not null);double? highest=peaks.Any()?peaks.Max(e=>e.Peak):null;
             // Each event's duration is (End-Start)/1000+1 seconds, at least 1. Confidence is the
             // weakest member's.
-            result.Add(new(targets[0]+":"+Math.Round(interval),where,targets,interval,highest,Median(events.Select(e=>Math.Max(1,(e.End-e.Start)/1000d+1))),related.Min(p=>p.Confidence),anchor.Events.Length,first,last,passed,check));
+            result.Add(new(targets[0]+":"+Math.Round(interval),where,targets,interval,highest,Median(events.Select(e=>Math.Max(1,(e.End-e.Start)/1000d+1))),related.Min(p=>p.Confidence),anchor.Events.Length,first,last,ended,check));
         }
         // Ongoing warnings (Ended false) sort before ended ones, then by confidence.
         return result.OrderBy(w=>w.Ended).ThenByDescending(w=>w.Confidence).Take(12).ToArray();
@@ -71,26 +71,26 @@ public static class ConnectionWarnings
         }
         if(current is not null)events.Add(current);
         // Events longer than 15 s are not counted as spikes.
-        var data=events.Where(e=>e.End-e.Start<=15000).ToArray();
-        if(data.Length<5||data[^1].Start-data[0].Start<300000)return null;
+        var spikes=events.Where(e=>e.End-e.Start<=15000).ToArray();
+        if(spikes.Length<5||spikes[^1].Start-spikes[0].Start<300000)return null;
         // Starts from the last six events and reaches back until they span at least five minutes.
-        int firstIndex=Math.Max(0,data.Length-6);while(firstIndex>0&&data[^1].Start-data[firstIndex].Start<300000)firstIndex--;data=data[firstIndex..];
-        var gaps=data.Zip(data.Skip(1),(a,b)=>(b.Start-a.Start)/1000.0).ToArray();var interval=Median(gaps);
+        int firstIndex=Math.Max(0,spikes.Length-6);while(firstIndex>0&&spikes[^1].Start-spikes[firstIndex].Start<300000)firstIndex--;spikes=spikes[firstIndex..];
+        var gaps=spikes.Zip(spikes.Skip(1),(a,b)=>(b.Start-a.Start)/1000.0).ToArray();var interval=Median(gaps);
         // Gaps are in seconds; the median must be between 5 and 301 and is capped at 300.
         if(interval is<5 or>301)return null;interval=Math.Min(interval,300);
         var errors=gaps.Select(g=>Math.Abs(g-interval)/interval).ToArray();var fit=errors.Count(e=>e<=.1)/(double)errors.Length;
         // At least 80% of gaps must be within 10% of the interval, and no event may last over half
         // of it.
-        if(fit<.8||data.Any(e=>(e.End-e.Start)/1000.0>interval/2))return null;
-        var valid=samples.Where(s=>s.Time>=data[0].Start&&s.Time<=data[^1].Start).ToArray();var normal=Median(samples.Zip(samples.Skip(1),(a,b)=>(double)(b.Time-a.Time)).Where(g=>g>0&&g<=2000));
+        if(fit<.8||spikes.Any(e=>(e.End-e.Start)/1000.0>interval/2))return null;
+        var valid=samples.Where(s=>s.Time>=spikes[0].Start&&s.Time<=spikes[^1].Start).ToArray();var spacing=Median(samples.Zip(samples.Skip(1),(a,b)=>(double)(b.Time-a.Time)).Where(g=>g>0&&g<=2000));
         // The spikes must span enough samples. A 600 s span at 1000 ms spacing needs at least 510
         // samples.
-        if(normal<=0||valid.Length<.85*((data[^1].Start-data[0].Start)/normal))return null;
-        double score=50+15*fit+10*Math.Max(0,1-Median(errors)/.1)+Math.Min(15,(data.Length-4)*7.5)+5*Median(data.Select(e=>e.Strength));
-        int confidence=(int)Math.Round(score+5*Math.Min(1,(data[^1].Start-data[0].Start)/600000d));
+        if(spacing<=0||valid.Length<.85*((spikes[^1].Start-spikes[0].Start)/spacing))return null;
+        double score=50+15*fit+10*Math.Max(0,1-Median(errors)/.1)+Math.Min(15,(spikes.Length-4)*7.5)+5*Median(spikes.Select(e=>e.Strength));
+        int confidence=(int)Math.Round(score+5*Math.Min(1,(spikes[^1].Start-spikes[0].Start)/600000d));
         // Patterns with few events or any loose gap stay below 90.
-        if(data.Length<6||fit<.9||errors.Max()>.1)confidence=Math.Min(89,confidence);
-        return new(samples[0].Target,samples[^1].Label,samples[0].Method,samples,data,interval,Math.Clamp(confidence,0,100));
+        if(spikes.Length<6||fit<.9||errors.Max()>.1)confidence=Math.Min(89,confidence);
+        return new(samples[0].Target,samples[^1].Label,samples[0].Method,samples,spikes,interval,Math.Clamp(confidence,0,100));
     }
 
     private sealed record Spike(long Start,long End,double? Peak,double Strength);

@@ -61,18 +61,18 @@ public sealed class ConnectionsPolicy
         }
         // Exclusions, process names and folder names all count against one limit. For example, 4
         // exclusions plus an app with 3 names and a folder total 8 of 256.
-        var processRuleBytes = Exclusions.Count;
+        var processRuleCount = Exclusions.Count;
         foreach (var a in Apps)
         {
             if (string.IsNullOrEmpty(a.GameId) || a.GameId.Length > 64 || a.GameId.Any(char.IsControl)
                 || (a.OutboundTag != FallbackTag && !Outbounds.Any(o => o.Tag == a.OutboundTag))
                 || a.Rules is null || a.Rules.ProcessNames is null)
                 throw new ArgumentException("Invalid app routing entry.");
-            processRuleBytes += a.Rules.ProcessNames.Length + (a.Rules.FolderName is null ? 0 : 1);
+            processRuleCount += a.Rules.ProcessNames.Length + (a.Rules.FolderName is null ? 0 : 1);
             if (a.Rules.ProcessNames.Length > 256 || a.Rules.Patterns().Length == 0)
                 throw new ArgumentException("An app requires catalog routing rules.");
         }
-        if (processRuleBytes > 256)
+        if (processRuleCount > 256)
             throw new ArgumentException("Too many routing rules.");
         foreach (var e in Exclusions)
         {

@@ -262,7 +262,7 @@ public static class DiagnosticReports
 
         // The first reduction always drops stored log lines and marks the log truncated while
         // keeping its counts.
-        var reduced = report with
+        var candidate = report with
         {
             CoreLog = report.CoreLog is null ? null : report.CoreLog with
             {
@@ -270,7 +270,6 @@ public static class DiagnosticReports
                 Truncated = true
             }
         };
-        var candidate = reduced;
         // Each pass caps the previous candidate more tightly and remeasures; the first pass that
         // fits is returned.
         int[] limits = [512, 160, 64];

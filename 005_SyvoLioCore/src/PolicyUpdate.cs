@@ -24,5 +24,5 @@ public static class PolicyUpdate
     }
     /// <summary>A process_path_regex rule set for the apps routed through one outbound.</summary>
     public static JsonObject RuleSet(ConnectionsPolicy policy, string outbound)
-        => new(){["version"]=4,["rules"]=new JsonArray(policy.Apps.Where(a=>a.OutboundTag==outbound).SelectMany(a=>a.Rules.Patterns()).Select(p=>(JsonNode)new JsonObject{["process_path_regex"]=new JsonArray(p)}).ToArray())};
+        => new(){["version"]=4,["rules"]=new JsonArray(policy.Apps.Where(a=>a.OutboundTag==outbound).SelectMany(a=>a.Rules.Patterns()).Select(p=>new JsonObject{["process_path_regex"]=new JsonArray(p)}).ToArray())};
 }

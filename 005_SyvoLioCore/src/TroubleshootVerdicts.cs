@@ -26,12 +26,12 @@ public static class TroubleshootVerdicts {
   public static DiagnosticVerdict Evaluate(bool connected, IEnumerable<DiagnosticCheck> checks, IEnumerable<TunnelEvidence> tunnels, BlockDiagnosis block = null, CoreLogSummary log = null, IEnumerable<SecurityProduct> products = null, ClockEvidence clock = null) {
     // The inputs are turned into arrays because each is enumerated many times; checks and tunnels
     // must not be null.
-    var data = checks.ToArray(); var tunnelRows = tunnels.ToArray(); var findings = new List<DiagnosticFinding>();
+    var checkRows = checks.ToArray(); var tunnelRows = tunnels.ToArray(); var findings = new List<DiagnosticFinding>();
     // True if any check with this id has this state; a missing id gives false.
-    bool bare(string id, string state) => data.Any(c => c.Id == id && c.State == state);
+    bool hasCheck(string id, string state) => checkRows.Any(c => c.Id == id && c.State == state);
     // A missing check also counts as bad, because no check with that id passed.
-    bool bad(string id) => !bare(id, "pass");
-    bool deepFail = data.Any(c => c.Id.StartsWith("normal-") && c.State == "fail");
+    bool bad(string id) => !hasCheck(id, "pass");
+    bool normalFailed = checkRows.Any(c => c.Id.StartsWith("normal-") && c.State == "fail");
     // A null product list is treated as empty, and duplicate names are listed once.
     var securityNames = string.Join(", ", (products ?? Array.Empty<SecurityProduct>()).Select(p => p.Name).Distinct());
     // Caps the list at 320 characters, which can cut a name in half; Math.Min keeps short strings
@@ -49,21 +49,21 @@ public static class TroubleshootVerdicts {
     }
     if (connected) {
       // Fail wins over warning, and the detail is copied from the first capture-health check;
-      // First cannot throw because bare has just confirmed such a check exists.
-      if (bare("capture-health", "fail") || bare("capture-health", "warning")) {
-        bool withdrawn = bare("capture-health", "fail");
-        findings.Add(new(withdrawn ? "capture-withdrawn" : "capture-recovered", withdrawn ? "error" : "warning", withdrawn ? "App capture is interrupted" : "App capture recently recovered", data.First(c => c.Id == "capture-health").Detail, withdrawn ? "SyvoLio is retrying automatically. Try another location if the interruption continues, or Send report to support." : "Connections opened during the interruption stay on your normal connection. Send report to support if interruptions continue."));
+      // First cannot throw because hasCheck has just confirmed such a check exists.
+      if (hasCheck("capture-health", "fail") || hasCheck("capture-health", "warning")) {
+        bool withdrawn = hasCheck("capture-health", "fail");
+        findings.Add(new(withdrawn ? "capture-withdrawn" : "capture-recovered", withdrawn ? "error" : "warning", withdrawn ? "App capture is interrupted" : "App capture recently recovered", checkRows.First(c => c.Id == "capture-health").Detail, withdrawn ? "SyvoLio is retrying automatically. Try another location if the interruption continues, or Send report to support." : "Connections opened during the interruption stay on your normal connection. Send report to support if interruptions continue."));
       }
     }
     // Both this rule and the next need the reference check to fail; a router check that is skipped
     // or missing gives neither finding.
-    if (bare("physical-router", "fail") && bare("physical-reference", "fail")) findings.Add(new("local-network", "warning", "Check your local network", "The router did not answer ICMP and the physical internet check failed. Router ICMP can also be filtered, so this does not confirm a Wi-Fi fault.", "Check Wi-Fi or Ethernet and retry. If other devices also fail, restart your router or contact your ISP."));
-    if (bare("physical-router", "pass") && bare("physical-reference", "fail")) findings.Add(new("physical-internet", "warning", "Your physical internet path is failing", "The router responds, but the reference check bypassing SyvoLio failed. This points to the physical network or ISP; the exact cause is unknown.", "Check another device on this network or contact your ISP, then run troubleshoot again."));
+    if (hasCheck("physical-router", "fail") && hasCheck("physical-reference", "fail")) findings.Add(new("local-network", "warning", "Check your local network", "The router did not answer ICMP and the physical internet check failed. Router ICMP can also be filtered, so this does not confirm a Wi-Fi fault.", "Check Wi-Fi or Ethernet and retry. If other devices also fail, restart your router or contact your ISP."));
+    if (hasCheck("physical-router", "pass") && hasCheck("physical-reference", "fail")) findings.Add(new("physical-internet", "warning", "Your physical internet path is failing", "The router responds, but the reference check bypassing SyvoLio failed. This points to the physical network or ISP; the exact cause is unknown.", "Check another device on this network or contact your ISP, then run troubleshoot again."));
     // The reference path must pass, so that the failures point at the ordinary traffic path rather
     // than the physical link. Each failed normal- check is given as "Title: Detail", joined with
     // spaces.
-    if (connected && bare("physical-reference", "pass") && deepFail) {
-      string detail = string.Join(" ", data.Where(c => c.Id.StartsWith("normal-") && c.State == "fail").Select(c => c.Title + ": " + c.Detail));
+    if (connected && hasCheck("physical-reference", "pass") && normalFailed) {
+      string detail = string.Join(" ", checkRows.Where(c => c.Id.StartsWith("normal-") && c.State == "fail").Select(c => c.Title + ": " + c.Detail));
       // Block, log and product evidence is appended in a fixed order, and only when it is present.
       if (block?.Blocker is not null) detail += $" Windows recorded a drop affecting SyvoLio from {block.Blocker}. This does not prove it caused every failed check.";
       if (log?.AttributionRejects > 0) detail += " The core reported rejected traffic.";
@@ -96,16 +96,16 @@ public static class TroubleshootVerdicts {
     // This generic fallback is used only when nothing more specific was found, such as a clock
     // warning. It is the only finding for failed normal- checks while disconnected, because
     // normal-interrupted needs a connection.
-    if (deepFail && !findings.Any()) findings.Add(new("normal-failed", "warning", "Some internet checks failed", "Ordinary desktop DNS, TCP or API checks failed. These checks do not identify the cause.", "Check your connection and Send report to support if the problem continues."));
+    if (normalFailed && !findings.Any()) findings.Add(new("normal-failed", "warning", "Some internet checks failed", "Ordinary desktop DNS, TCP or API checks failed. These checks do not identify the cause.", "Check your connection and Send report to support if the problem continues."));
     // Each recurring-latency warning adds its own finding. They come after the fallback, so they
     // never suppress it, but they do stop the ok and incomplete results below.
-    foreach (var check in data.Where(c => c.Id.StartsWith("recurring-latency:", StringComparison.Ordinal) && c.State == "warning")) findings.Add(new("recurring-latency", "warning", "Recurring latency spikes", check.Detail, "Follow the hint in Connection warnings. These observations suggest a path and timing pattern, not a proven cause."));
+    foreach (var check in checkRows.Where(c => c.Id.StartsWith("recurring-latency:", StringComparison.Ordinal) && c.State == "warning")) findings.Add(new("recurring-latency", "warning", "Recurring latency spikes", check.Detail, "Follow the hint in Connection warnings. These observations suggest a path and timing pattern, not a proven cause."));
     if (!findings.Any()) {
       // The run counts as incomplete if any of the five core checks is missing or not passing, or
       // if any check is skipped, running or failed. When connected, it is also incomplete if there
       // are no tunnels or any tunnel has an incomplete window or a zero counter. A skipped
       // capture-health check in the list therefore always makes a disconnected run incomplete.
-      bool incomplete = new[] { "normal-api-dns", "normal-public-dns", "normal-reference", "normal-api", "physical-reference" }.Any(bad) || data.Any(c => c.State is "skipped" or "running" or "fail") || (connected && (tunnelRows.Length == 0 || tunnelRows.Any(t => !t.WindowComplete || t.ClientUpload == 0 || t.ClientDownload == 0 || t.NodeUpload == 0 || t.NodeDownload == 0)));
+      bool incomplete = new[] { "normal-api-dns", "normal-public-dns", "normal-reference", "normal-api", "physical-reference" }.Any(bad) || checkRows.Any(c => c.State is "skipped" or "running" or "fail") || (connected && (tunnelRows.Length == 0 || tunnelRows.Any(t => !t.WindowComplete || t.ClientUpload == 0 || t.ClientDownload == 0 || t.NodeUpload == 0 || t.NodeDownload == 0)));
       findings.Add(incomplete ? new("incomplete", "info", connected ? "Not enough data yet" : "Baseline checks finished", connected ? "The available checks did not identify a fault. Some checks were unavailable or there was not enough app traffic or fresh node data to verify the tunnel." : "Baseline checks finished. Turn on an app to test the tunnel.", connected ? "Use the connected app, then run troubleshoot again. You can also Send report to support." : "Turn on an app and run troubleshoot again if it loses connection.") : new("ok", "success", "No problem found", "The measured internet paths and active tunnel traffic are flowing. This short test cannot rule out intermittent problems.", "If the problem returns, run troubleshoot while it is happening and Send report to support."));
     }
     // findings always has at least one entry here, so findings[0] is safe, and it is the
